@@ -22,7 +22,7 @@ namespace Armory;
 
 [BepInPlugin("Armory", "Armory", "0.2.1")]
 [BepInDependency("gg.deca.VampireCommandFramework", BepInDependency.DependencyFlags.SoftDependency)]
-public class Plugin : BasePlugin
+public partial class Plugin : BasePlugin
 {
     public static Plugin? Instance { get; private set; } = null!;
     public static ManualLogSource Logger { get; private set; } = null!;
@@ -60,11 +60,18 @@ public class Plugin : BasePlugin
             "Write diagnostic details to the log: install self-check, item table state, model, material and skeleton details. Turn on when reporting a bug.").Value;
         ModelHotReload = Config.Bind("PackAuthoring", "ModelHotReload", false,
             "Client: re-read pack.json every 2 s when it changes and apply the model values (offset, rotation, scale, textures). Re-equip the item to see the change. For pack authors.").Value;
+        Enabled = Config.Bind("General", "Enabled", true, "Master switch");
         PluginDirectory = Path.Combine(Paths.PluginPath, "Armory");
         PacksDirectory = Path.Combine(PluginDirectory, "packs");
         // Packs are loaded before Harmony patches are applied, so the registry is already filled
         // when the first install trigger fires.
         ReloadPacks();
+
+        if (!Enabled.Value)
+        {
+            Logger.LogWarning("Armory is disabled in the config, nothing patched.");
+            return;
+        }
 
         _harmony = new HarmonyLib.Harmony("Armory");
         // PatchAll applies every HarmonyPatch class in this assembly, including the install

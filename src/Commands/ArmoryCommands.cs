@@ -137,7 +137,8 @@ public class ArmoryCommands {
         var stacks = new List<(PrefabGUID, int)>();
         // If the anvil prefab name, its entity or its requirement buffer is not found, its
         // building cost is silently skipped and only the recipe ingredients are given.
-        if (map.TryGetPrefabGuidWithName("TM_CraftingStation_Anvil", out var anvilCard, false)
+        PrefabGUID anvilCard = default;
+        if (map.TryGetPrefabGuidWithName("TM_CraftingStation_Anvil", ref anvilCard, false)
             && map.TryGetValue(anvilCard, out var anvil) && em.HasComponent<BlueprintRequirementBuffer>(anvil)) {
             var buffer = em.GetBuffer<BlueprintRequirementBuffer>(anvil);
             for (int i = 0; i < buffer.Length; i++) stacks.Add((buffer[i].PrefabGUID, buffer[i].Amount));
@@ -178,7 +179,8 @@ public class ArmoryCommands {
     public void GiveItem(ChatCommandContext ctx, string prefab, int amount = 1) {
         var world = ServerWorld() ?? throw ctx.Error("Server world not found");
         var map = world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabLookupMap;
-        if (!map.TryGetPrefabGuidWithName(prefab, out var guid, false))
+        PrefabGUID guid = default;
+        if (!map.TryGetPrefabGuidWithName(prefab, ref guid, false))
             throw ctx.Error($"Prefab '{prefab}' not found.");
         var manager = world.GetExistingSystemManaged<ServerScriptMapper>().GetServerGameManager();
         if (!manager.TryAddInventoryItem(ctx.Event.SenderCharacterEntity, guid, Math.Max(1, amount)).Success)

@@ -21,6 +21,7 @@ using ProjectM.Shared;
 using Stunlock.Core;
 using Unity.Collections;
 using Unity.Entities;
+using WeaponCoating = ProjectM.WeaponCoating;
 
 namespace Armory.Core;
 
