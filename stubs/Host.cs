@@ -80,6 +80,7 @@ internal static class Host
             world.CreateSystemManaged<ServerScriptMapper>();
             world.CreateSystemManaged<DebugEventsSystem>();
             world.CreateSystemManaged<ServerBootstrapSystem>();
+            world.CreateSystemManaged<BuffListSystem>();
         }
         else
         {

@@ -15,6 +15,23 @@ namespace ProjectM
         public Entity ProgressionEntity;
     }
 
+    /// <summary>A buff that has ended (its entity destroyed) leaves its owner's BuffBuffer.</summary>
+    internal sealed class BuffListSystem : SystemBase
+    {
+        protected override void OnUpdate()
+        {
+            var em = EntityManager;
+            foreach (var owner in em.CreateEntityQuery(ComponentType.ReadWrite<BuffBuffer>()).ToEntityArray(Unity.Collections.Allocator.Temp))
+            {
+                var buffs = em.GetBuffer<BuffBuffer>(owner);
+                for (int i = buffs.Length - 1; i >= 0; i--)
+                {
+                    if (!em.Exists(buffs[i].Entity)) buffs.RemoveAt(i);
+                }
+            }
+        }
+    }
+
     /// <summary>Equipping, unequipping and uncoating on a server character.</summary>
     internal static class Equipping
     {
@@ -29,37 +46,25 @@ namespace ProjectM
         /// <summary>The Equipment slot that takes items of a type; false for types without one.</summary>
         internal static bool TryGetSlot(Equipment equipment, EquipmentType type, out EquipmentSlot slot)
         {
-            slot = type switch
-            {
-                EquipmentType.Headgear => equipment.ArmorHeadgearSlot,
-                EquipmentType.Chest => equipment.ArmorChestSlot,
-                EquipmentType.Weapon => equipment.WeaponSlot,
-                EquipmentType.Grimoire => equipment.GrimoireSlot,
-                EquipmentType.Footgear => equipment.ArmorFootgearSlot,
-                EquipmentType.Legs => equipment.ArmorLegsSlot,
-                EquipmentType.Cloak => equipment.CloakSlot,
-                EquipmentType.Gloves => equipment.ArmorGlovesSlot,
-                EquipmentType.Bag => equipment.BagSlot,
-                _ => default,
-            };
-            return type != EquipmentType.MagicSource && Enum.IsDefined(type);
+            bool known = type != EquipmentType.MagicSource && Enum.IsDefined(type);
+            slot = known ? SlotOf(ref equipment, type) : default;
+            return known;
         }
 
-        private static Equipment WithSlot(Equipment e, EquipmentType type, EquipmentSlot slot)
+        private static ref EquipmentSlot SlotOf(ref Equipment e, EquipmentType type)
         {
             switch (type)
             {
-                case EquipmentType.Headgear: e.ArmorHeadgearSlot = slot; break;
-                case EquipmentType.Chest: e.ArmorChestSlot = slot; break;
-                case EquipmentType.Weapon: e.WeaponSlot = slot; break;
-                case EquipmentType.Grimoire: e.GrimoireSlot = slot; break;
-                case EquipmentType.Footgear: e.ArmorFootgearSlot = slot; break;
-                case EquipmentType.Legs: e.ArmorLegsSlot = slot; break;
-                case EquipmentType.Cloak: e.CloakSlot = slot; break;
-                case EquipmentType.Gloves: e.ArmorGlovesSlot = slot; break;
-                case EquipmentType.Bag: e.BagSlot = slot; break;
+                case EquipmentType.Headgear: return ref e.ArmorHeadgearSlot;
+                case EquipmentType.Chest: return ref e.ArmorChestSlot;
+                case EquipmentType.Weapon: return ref e.WeaponSlot;
+                case EquipmentType.Grimoire: return ref e.GrimoireSlot;
+                case EquipmentType.Footgear: return ref e.ArmorFootgearSlot;
+                case EquipmentType.Legs: return ref e.ArmorLegsSlot;
+                case EquipmentType.Cloak: return ref e.CloakSlot;
+                case EquipmentType.Gloves: return ref e.ArmorGlovesSlot;
+                default: return ref e.BagSlot;
             }
-            return e;
         }
 
         /// <summary>Every slot of the Equipment, with its type.</summary>
@@ -110,7 +115,8 @@ namespace ProjectM
             {
                 inventory[index] = default;
             }
-            em.SetComponentData(character, WithSlot(equipment, type, new EquipmentSlot { SlotId = itemType, SlotEntity = item }));
+            SlotOf(ref equipment, type) = new EquipmentSlot { SlotId = itemType, SlotEntity = item };
+            em.SetComponentData(character, equipment);
 
             var result = new Result { Type = type, Previous = previous.SlotId };
             result.Buff = StartBuff(world, character, em.GetComponentData<EquippableData>(item).BuffGuid);

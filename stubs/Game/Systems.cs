@@ -202,11 +202,8 @@ namespace ProjectM
             foreach (var (guid, entity) in Prefabs())
             {
                 if (!em.HasComponent<VBloodUnlockTechBuffer>(entity)) continue;
-                if (em.HasComponent<UnlockedVBlood>(book))
-                {
-                    var known = em.GetBuffer<UnlockedVBlood>(book);
-                    if (!Contains(known, v => v.VBlood == guid)) known.Add(new UnlockedVBlood { VBlood = guid });
-                }
+                var known = em.GetBuffer<UnlockedVBlood>(book);
+                if (!Contains(known, v => v.VBlood == guid)) known.Add(new UnlockedVBlood { VBlood = guid });
                 var unlocks = em.GetBuffer<VBloodUnlockTechBuffer>(entity);
                 for (int i = 0; i < unlocks.Length; i++)
                 {
@@ -230,24 +227,17 @@ namespace ProjectM
         private void UnlockTech(Entity book, PrefabGUID techGuid, Entity tech)
         {
             var em = EntityManager;
-            if (em.HasComponent<ProgressionBookTechElement>(book))
-            {
-                var techs = em.GetBuffer<ProgressionBookTechElement>(book);
-                if (!Contains(techs, t => t.Tech == techGuid)) techs.Add(new ProgressionBookTechElement { Tech = techGuid });
-            }
-            if (!em.HasComponent<TechUnlockRecipeBuffer>(tech)) return;
+            var techs = em.GetBuffer<ProgressionBookTechElement>(book);
+            if (!Contains(techs, t => t.Tech == techGuid)) techs.Add(new ProgressionBookTechElement { Tech = techGuid });
             var recipes = em.GetBuffer<TechUnlockRecipeBuffer>(tech);
+            var known = em.GetBuffer<ProgressionBookRecipeElement>(book);
+            var unlocked = em.GetBuffer<UnlockedRecipeElement>(book);
             for (int i = 0; i < recipes.Length; i++)
             {
                 var recipe = recipes[i].Guid;
-                var book1 = em.GetBuffer<ProgressionBookRecipeElement>(book);
-                if (!Contains(book1, r => r.Recipe == recipe)) book1.Add(new ProgressionBookRecipeElement { Recipe = recipe });
-                if (em.HasComponent<UnlockedRecipeElement>(book))
-                {
-                    var unlocked = em.GetBuffer<UnlockedRecipeElement>(book);
-                    if (!Contains(unlocked, r => r.UnlockedRecipe == recipe))
-                        unlocked.Add(new UnlockedRecipeElement { UnlockedRecipe = recipe, UserHasRequiredContentFlags = true });
-                }
+                if (!Contains(known, r => r.Recipe == recipe)) known.Add(new ProgressionBookRecipeElement { Recipe = recipe });
+                if (!Contains(unlocked, r => r.UnlockedRecipe == recipe))
+                    unlocked.Add(new UnlockedRecipeElement { UnlockedRecipe = recipe, UserHasRequiredContentFlags = true });
             }
         }
 
@@ -316,19 +306,21 @@ namespace ProjectM.Scripting
         /// <summary>
         /// Puts the items into the character's inventory: onto its own stacks first when the item
         /// stacks, then into the first free slots; an equippable item becomes a live entity per slot.
-        /// Fails without changing anything when the guid is not an item prefab or room is short.
+        /// Fails without changing anything when the guid is not in the item table or room is short.
         /// </summary>
         public AddItemResponse TryAddInventoryItem(Entity character, PrefabGUID itemType, int amount)
         {
             var em = _world.EntityManager;
-            var pcs = _world.GetExistingSystemManaged<PrefabCollectionSystem>();
-            if (amount < 1 || pcs == null || !em.HasComponent<InventoryBuffer>(character)
-                || !pcs._PrefabLookupMap.TryGetValue(itemType, out var prefab) || !em.HasComponent<ItemData>(prefab))
+            // Items are known by the game's item table, whose entries point at their prefabs.
+            var gds = _world.GetExistingSystemManaged<GameDataSystem>();
+            if (amount < 1 || gds == null || !em.HasComponent<InventoryBuffer>(character)
+                || !gds.ItemHashLookupMap.TryGetValue(itemType, out var item) || !em.Exists(item.Entity))
             {
                 return default;
             }
 
-            int max = Math.Max(1, em.GetComponentData<ItemData>(prefab).MaxAmount);
+            var prefab = item.Entity;
+            int max = Math.Max(1, item.MaxAmount);
             var inventory = em.GetBuffer<InventoryBuffer>(character);
             var plan = new List<(int Slot, int Add)>();
             int left = amount;

@@ -51,8 +51,11 @@ internal sealed class GameFolder : IDisposable
         File.WriteAllText(ConfigFile, text);
     }
 
-    /// <summary>Runs the host to the end of the input and returns what it printed.</summary>
-    public string Run(bool client, params string[] input)
+    /// <summary>
+    /// Runs the host to the end of the input and returns what it printed. A step is an input line,
+    /// or an action that runs once the host has handled every line before it.
+    /// </summary>
+    public string Run(bool client, params object[] steps)
     {
         var start = new ProcessStartInfo("dotnet")
         {
@@ -66,15 +69,31 @@ internal sealed class GameFolder : IDisposable
         if (client) start.ArgumentList.Add("--client");
         using var process = Process.Start(start);
         var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEndAsync();
-        foreach (string line in input) process.StandardInput.WriteLine(line);
+        var output = new System.Text.StringBuilder();
+        foreach (object step in steps)
+        {
+            if (step is Action action)
+            {
+                // A tick's answer comes after everything written before it was handled.
+                process.StandardInput.WriteLine("!tick");
+                process.StandardInput.Flush();
+                for (string line; (line = process.StandardOutput.ReadLine()) != null;)
+                {
+                    output.AppendLine(line);
+                    if (line.StartsWith("tick: ")) break;
+                }
+                action();
+            }
+            else process.StandardInput.WriteLine(step);
+        }
         process.StandardInput.Close();
+        output.Append(process.StandardOutput.ReadToEnd());
         if (!process.WaitForExit(120_000))
         {
             process.Kill(true);
-            throw new TimeoutException("host did not end: " + output.Result);
+            throw new TimeoutException("host did not end: " + output);
         }
-        return output.Result + error.Result;
+        return output + error.Result;
     }
 
     public void Dispose()
