@@ -103,7 +103,7 @@ public static class PackRemover
                     var instance = em.GetComponentData<Coatable>(e).CoatingBuffInstance;
                     // The instance is saved before ConvertItem clears CoatingBuffInstance;
                     // otherwise it could no longer be found.
-                    if (instance != Entity.Null && em.Exists(instance)) { report.Buffs++; if (apply) buffs.Add(instance); }
+                    if (instance != Entity.Null && em.Exists(instance)) { report.Buffs++; buffs.Add(instance); }
                 }
                 if (apply) ConvertItem(em, e, where.baseGuid, where.basePrefab);
             }
@@ -115,10 +115,10 @@ public static class PackRemover
         }
         entities.Dispose();
         query.Dispose();
-        // Destroyed only after the scan is done. The Exists check skips entries that are already
-        // gone.
+        // Destroyed only after the scan is done, and only when applying. The Exists check skips
+        // entries that are already gone.
         foreach (var e in buffs)
-            if (em.Exists(e)) DestroyUtility.Destroy(em, e, DestroyDebugReason.None, null, 0);
+            if (apply && em.Exists(e)) DestroyUtility.Destroy(em, e, DestroyDebugReason.None, null, 0);
 
         // Inventory slots holding one of the items.
         ForEachBuffer<InventoryBuffer>(em, (_, buffer) =>
@@ -160,7 +160,7 @@ public static class PackRemover
                 var active = em.GetBuffer<BuffBuffer>(characters[i]);
                 var stale = new List<Entity>();
                 for (var b = 0; b < active.Length; b++)
-                    if (coatingBuffs.Contains(active[b].PrefabGuid._Value) && em.Exists(active[b].Entity)) stale.Add(active[b].Entity);
+                    if (coatingBuffs.Contains(active[b].PrefabGuid._Value) && em.Exists(active[b].Entity) && !buffs.Contains(active[b].Entity)) stale.Add(active[b].Entity);
                 report.Buffs += stale.Count;
                 if (apply) foreach (var e in stale) DestroyUtility.Destroy(em, e, DestroyDebugReason.None, null, 0);
             }
