@@ -86,25 +86,6 @@ namespace Unity.Collections
         public void Dispose() { }
     }
 
-    /// <summary>A UTF-8 string stored inline, up to 61 bytes.</summary>
-    public unsafe struct FixedString64Bytes
-    {
-        private ushort _length;
-        private fixed byte _bytes[62];
-
-        public FixedString64Bytes(string value)
-        {
-            fixed (byte* bytes = _bytes) _length = FixedText.Write(value, bytes, 61);
-        }
-
-        public static implicit operator FixedString64Bytes(string value) => new(value);
-
-        public override string ToString()
-        {
-            fixed (byte* bytes = _bytes) return System.Text.Encoding.UTF8.GetString(bytes, _length);
-        }
-    }
-
     /// <summary>A UTF-8 string stored inline, up to 125 bytes.</summary>
     public unsafe struct FixedString128Bytes
     {

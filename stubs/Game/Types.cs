@@ -57,7 +57,7 @@ namespace ProjectM.Network
 {
     public struct User
     {
-        public FixedString64Bytes CharacterName;
+        public FixedString128Bytes CharacterName;
         public bool IsAdmin;
         public bool IsConnected;
         public Entity LocalCharacter;

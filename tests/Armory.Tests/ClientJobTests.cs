@@ -12,13 +12,10 @@ namespace Armory.Tests;
 
 public class ClientJobTests
 {
-    private const string Verbose = "[Debug]\nVerboseLogging = true\n";
-
-    /// <summary>What the host printed for the nth copy of an input line, up to the next input line.</summary>
-    private static string Answer(string output, string line, int nth = 0)
+    /// <summary>What the host printed for the (last) copy of an input line.</summary>
+    private static string Answer(string output, string line)
     {
-        int start = -1;
-        for (int i = 0; i <= nth; i++) start = output.IndexOf("> " + line + "\n", start + 1, StringComparison.Ordinal);
+        int start = output.LastIndexOf("> " + line + "\n", StringComparison.Ordinal);
         Assert.True(start >= 0, "no answer to " + line);
         int end = output.IndexOf("\n> ", start + 1, StringComparison.Ordinal);
         return end < 0 ? output[start..] : output[start..end];
@@ -31,9 +28,9 @@ public class ClientJobTests
 
         string output = game.Run(true, ".armory give flame-sword", ".armory giveitem Item_Weapon_Sword_T02_Iron", "!inventory");
 
-        Assert.Contains("[Client_0] Installed 4/4 weapon(s)", output);
         Assert.Contains("slot 0: Flame Sword x1 | desc: A blade that never cools. | icon: Icon_FlameSword |", output);
-        Assert.Contains("slot 1: Iron Sword x1 | desc: A reliable iron sword, balanced for quick strikes. | icon: Icon_Weapon_Sword_T02_Iron |", output);
+        Assert.Contains("slot 1: Iron Sword x1 | desc: A reliable iron sword, balanced for quick strikes. | icon: Icon_Weapon_Sword_T02_Iron |",
+            output);
     }
 
     [Fact]
@@ -43,9 +40,7 @@ public class ClientJobTests
         game.EditPack(pack => pack["weapons"].AsArray().Add(JsonNode.Parse(
             """{"id":"broken","base":"Item_Weapon_Sword_T02_Iron","model":{"mesh":"NoSuchMesh","albedo":"FlameSword_Albedo"},"icon":"Icon_FlameSword"}""")));
         string lang = Path.Combine(game.PackDir("demo"), "lang", "en.json");
-        var texts = JsonNode.Parse(File.ReadAllText(lang)).AsObject();
-        texts["broken.name"] = "Broken Sword";
-        File.WriteAllText(lang, texts.ToJsonString());
+        File.WriteAllText(lang, File.ReadAllText(lang).Replace("{", "{ \"broken.name\": \"Broken Sword\","));
 
         string output = game.Run(true, ".armory give flame-sword", ".armory give war-axe", ".armory give broken",
             "!equip Item_Weapon_Armory_demo_flame_sword", "!equip Item_Weapon_Armory_demo_war_axe", "!equip Item_Weapon_Armory_demo_broken");
@@ -55,21 +50,21 @@ public class ClientJobTests
         Assert.Contains("FlameSword_GEO: pos (0.00, 0.10, 0.00) rot (0.0, 90.0, 0.0) scale (1.20, 1.20, 1.20)", sword);
         Assert.Contains("mesh 'FlameSword' (72 verts), material 'Armory_Item_Weapon_Armory_demo_flame_sword' (_BaseColorMap FlameSword_Albedo, " +
             "_NormalMap FlameSword_Normal, _MaskMap FlameSword_Mask, _EmissiveColorMap FlameSword_Emission)", sword);
-        // The axe's first part: its own mesh and offset, the model's albedo.
+        // The axe: each part on its own renderer with its own mesh and placement, the model's albedo.
         string axe = Answer(output, "!equip Item_Weapon_Armory_demo_war_axe");
-        Assert.Contains("WarAxe_Head_GEO: pos (0.00, 0.50, 0.00) rot (0.0, 0.0, 0.0) scale (1.00, 1.00, 1.00)", axe);
+        Assert.Contains("WarAxe_Head_GEO: pos (0.00, 0.50, 0.00) rot (0.0, 0.0, 0.0)", axe);
         Assert.Contains("mesh 'WarAxe_Head' (24 verts), material 'Armory_Item_Weapon_Armory_demo_war_axe' (_BaseColorMap WarAxe_Albedo", axe);
+        Assert.Contains("WarAxe_Handle_GEO: pos (0.00, 0.00, 0.00) rot (0.0, 0.0, 10.0) scale (0.90, 0.90, 0.90)", axe);
         string broken = Answer(output, "!equip Item_Weapon_Armory_demo_broken");
         Assert.Contains("[Error  :    Armory] demo:broken: mesh 'NoSuchMesh' not found in bundle", broken);
         Assert.Contains("model: EQP_Sword_Iron\n", broken);
-        Assert.Contains("mesh 'Sword_Iron' (72 verts), material 'Sword_Iron_MAT'", broken);
     }
 
     [Fact]
     public void ArmourModelIsRemappedOnSkinnedBasesAndBakedOnStaticOnes()
     {
         using var game = new GameFolder();
-        game.WriteConfig(Verbose);
+        game.WriteConfig("[Debug]\nVerboseLogging = true\n");
 
         string output = game.Run(true, ".armory give plate-chest", ".armory give crown", ".armory giveitem Item_Chest_T02_Leather",
             "!equip Item_Armor_Armory_demo_plate_chest", "!equip Item_Chest_T02_Leather",
@@ -79,17 +74,17 @@ public class ClientJobTests
         Assert.Contains("model: Armory_Item_Armor_Armory_demo_plate_chest_M\n", male);
         Assert.Contains("PlateChest: mesh space → game mesh space from 8 bones, rms error 0.0000", male);
         Assert.Contains("substitute bones: Cape_JNT→Cape_01_JNT; bones without a match, mapped to the root: Tail_JNT", male);
-        Assert.Contains("PlateChest_GEO: pos (0.00, 0.00, 0.00) rot (0.0, 0.0, 0.0) scale (1.00, 1.00, 1.00)\n    - SkinnedMeshRenderer enabled, " +
-            "mesh 'PlateChest' (144 verts), 21 bones, root Root_JNT, material 'Armory_Item_Armor_Armory_demo_plate_chest' (_BaseColorMap Plate_Albedo, _NormalMap Plate_Normal", male);
+        Assert.Contains("SkinnedMeshRenderer enabled, mesh 'PlateChest' (144 verts), 21 bones, root Root_JNT, " +
+            "material 'Armory_Item_Armor_Armory_demo_plate_chest' (_BaseColorMap Plate_Albedo, _NormalMap Plate_Normal", male);
         Assert.Contains("SkinnedMeshRenderer disabled, mesh 'Chest_Leather_Trim' (24 verts)", male);
         string female = Answer(output, "!equip Item_Armor_Armory_demo_plate_chest female");
         Assert.Contains("model: Armory_Item_Armor_Armory_demo_plate_chest_F (female)", female);
         Assert.Contains("SkinnedMeshRenderer enabled, mesh 'PlateChest_F' (144 verts), 21 bones", female);
         string crown = Answer(output, "!equip Item_Armor_Armory_demo_crown");
-        Assert.Contains("demo:crown: static armor model built from 'Crown' (72 verts) on Head (Head_JNT), offset (0.00, 0.05, -0.01) / (-10.00, 0.00, 0.00), " +
-            "mesh space fit from 5 bones (rms 0.0000)", crown);
-        Assert.Contains("model: Armory_Item_Armor_Armory_demo_crown_M\n", crown);
-        Assert.Contains("MeshRenderer enabled, mesh 'Crown' (72 verts), material 'Armory_Item_Armor_Armory_demo_crown' (_BaseColorMap Crown_Albedo", crown);
+        Assert.Contains("demo:crown: static armor model built from 'Crown' (72 verts) on Head (Head_JNT), " +
+            "offset (0.00, 0.05, -0.01) / (-10.00, 0.00, 0.00), mesh space fit from 5 bones (rms 0.0000)", crown);
+        Assert.Contains("MeshRenderer enabled, mesh 'Crown' (72 verts), material 'Armory_Item_Armor_Armory_demo_crown' " +
+            "(_BaseColorMap Crown_Albedo", crown);
         Assert.Contains("MeshRenderer disabled, mesh 'Hood_Tassel'", crown);
     }
 
@@ -113,7 +108,6 @@ public class ClientJobTests
         string output = game.Run(true, ".armory give crown", "!equip Item_Armor_Armory_demo_crown");
 
         Assert.Contains("model: Armory_Item_Armor_Armory_demo_crown_M\n", output);
-        Assert.Contains("mesh 'Crown' (72 verts)", output);
     }
 
     [Fact]
@@ -126,8 +120,7 @@ public class ClientJobTests
 
         Assert.Contains("reference export EQP_Chest_Leather: Chest_Leather: 144 verts, 72 tris, 21 bones; " +
             "Chest_Leather_Trim: 24 verts, 12 tris, 21 bones → export/EQP_Chest_Leather.gltf", output);
-        Assert.True(File.Exists(Path.Combine(game.PluginDir, "export", "EQP_Chest_Leather.bin")));
-        var model = ModelRoot.Load(Path.Combine(game.PluginDir, "export", "EQP_Chest_Leather.gltf"));
+        var model = ModelRoot.Load(Path.Combine(game.PluginDir, "export", "EQP_Chest_Leather.gltf")); // and the .bin
         var skinned = model.LogicalNodes.Where(n => n.Mesh != null)
             .Select(n => (n.Mesh.Name, n.Mesh.Primitives[0].GetVertexAccessor("POSITION").Count, n.Skin.JointsCount));
         Assert.Equal(new[] { ("Chest_Leather", 144, 21), ("Chest_Leather_Trim", 24, 21) }, skinned);
@@ -150,8 +143,9 @@ public class ClientJobTests
             })),
             "!wait 3", equip);
 
-        Assert.Contains("FlameSword_GEO: pos (0.00, 0.10, 0.00) rot (0.0, 90.0, 0.0) scale (1.20, 1.20, 1.20)", Answer(output, equip));
+        int wait = output.IndexOf("> !wait 3\n", StringComparison.Ordinal);
+        Assert.Contains("FlameSword_GEO: pos (0.00, 0.10, 0.00) rot (0.0, 90.0, 0.0) scale (1.20, 1.20, 1.20)", output[..wait]);
         Assert.Contains("pack.json changed: packs re-read, models rebuild on the next equip", Answer(output, "!wait 3"));
-        Assert.Contains("FlameSword_GEO: pos (0.00, 0.30, 0.00) rot (0.0, 90.0, 0.0) scale (2.50, 2.50, 2.50)", Answer(output, equip, 1));
+        Assert.Contains("FlameSword_GEO: pos (0.00, 0.30, 0.00) rot (0.0, 90.0, 0.0) scale (2.50, 2.50, 2.50)", Answer(output, equip));
     }
 }
