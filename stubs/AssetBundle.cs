@@ -24,7 +24,6 @@ public sealed class AssetBundle : Object
     private static readonly HashSet<string> Loaded = new(StringComparer.Ordinal);
 
     private readonly List<Object> _assets = new();
-    private string _path;
 
     /// <summary>The bundle in the file, or null (with an error logged) when it can't be read.</summary>
     public static AssetBundle LoadFromFile(string path)
@@ -46,7 +45,7 @@ public sealed class AssetBundle : Object
             return null;
         }
 
-        var bundle = new AssetBundle { name = Path.GetFileName(full), _path = full };
+        var bundle = new AssetBundle { name = Path.GetFileName(full) };
         var meshes = model.LogicalMeshes.ToDictionary(m => m, ReadMesh);
         bundle._assets.AddRange(meshes.Values);
         foreach (var node in model.LogicalNodes.Where(n => n.Mesh != null)) bundle._assets.Add(ReadNode(node, meshes[node.Mesh]));
@@ -56,10 +55,8 @@ public sealed class AssetBundle : Object
             string name = !string.IsNullOrEmpty(image.Name) ? image.Name
                 : !string.IsNullOrEmpty(content.SourcePath) ? Path.GetFileNameWithoutExtension(content.SourcePath)
                 : "image" + image.LogicalIndex;
-            var (width, height) = ImageSize(content.Content.Span);
-            var texture = new Texture2D(width, height) { name = name };
-            bundle._assets.Add(texture);
-            bundle._assets.Add(new Sprite { name = name, texture = texture });
+            bundle._assets.Add(new Texture2D { name = name });
+            bundle._assets.Add(new Sprite { name = name });
         }
         Loaded.Add(full);
         return bundle;
@@ -71,15 +68,6 @@ public sealed class AssetBundle : Object
         ?? _assets.OfType<T>().FirstOrDefault(a => string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase));
 
     public T[] LoadAllAssets<T>() where T : Object => _assets.OfType<T>().ToArray();
-
-    /// <summary>Frees the bundle (it can then be loaded again); with true its loaded assets are destroyed too.</summary>
-    public void Unload(bool unloadAllLoadedObjects)
-    {
-        Loaded.Remove(_path);
-        if (unloadAllLoadedObjects)
-            foreach (var asset in _assets) Destroy(asset);
-        _assets.Clear();
-    }
 
     private static Mesh ReadMesh(G.Mesh source)
     {
@@ -207,27 +195,5 @@ public sealed class AssetBundle : Object
             for (int c = 0; c < 4; c++)
                 result[r, c] = (r == 0) != (c == 0) ? -m[c, r] : m[c, r];
         return result;
-    }
-
-    /// <summary>Width and height from a PNG or JPEG header; (0, 0) for other formats.</summary>
-    private static (int Width, int Height) ImageSize(ReadOnlySpan<byte> data)
-    {
-        static int Big(ReadOnlySpan<byte> d, int at, int bytes)
-        {
-            int value = 0;
-            for (int i = 0; i < bytes; i++) value = value << 8 | d[at + i];
-            return value;
-        }
-        if (data.Length >= 24 && data[0] == 0x89 && data[1] == (byte)'P' && data[2] == (byte)'N' && data[3] == (byte)'G')
-            return (Big(data, 16, 4), Big(data, 20, 4));
-        if (data.Length >= 4 && data[0] == 0xFF && data[1] == 0xD8)
-            for (int at = 2; at + 9 < data.Length && data[at] == 0xFF; at += 2 + Big(data, at + 2, 2))
-            {
-                int marker = data[at + 1];
-                // Start-of-frame markers (C0..CF except DHT C4, JPG C8 and DAC CC) carry the size.
-                if (marker is >= 0xC0 and <= 0xCF and not 0xC4 and not 0xC8 and not 0xCC)
-                    return (Big(data, at + 7, 2), Big(data, at + 5, 2));
-            }
-        return (0, 0);
     }
 }

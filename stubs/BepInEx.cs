@@ -6,7 +6,6 @@
  */
 using System.Globalization;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -53,11 +52,9 @@ namespace BepInEx
         public DependencyFlags Flags { get; }
     }
 
-    /// <summary>Folders of the game and of BepInEx; set by the chainloader.</summary>
+    /// <summary>BepInEx's folders; set by the chainloader.</summary>
     public static class Paths
     {
-        public static string GameRootPath { get; internal set; }
-        public static string BepInExRootPath { get; internal set; }
         /// <summary>BepInEx/plugins.</summary>
         public static string PluginPath { get; internal set; }
         /// <summary>BepInEx/config.</summary>
@@ -70,8 +67,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         /// <summary>The created plug-in, null until it is loaded.</summary>
         public BasePlugin Instance { get; internal set; }
-        /// <summary>Path of the plug-in's assembly.</summary>
-        public string Location { get; internal set; }
 
         internal Type Type { get; set; }
         internal BepInDependency[] Dependencies { get; set; }
@@ -110,7 +105,7 @@ namespace BepInEx.Configuration
                 return existing as ConfigEntry<T>
                     ?? throw new ArgumentException($"Setting [{section}] {key} is already bound as {existing.ValueType.Name}");
             }
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
             if (_orphans.Remove((section, key), out string text))
             {
                 try
@@ -189,35 +184,24 @@ namespace BepInEx.Configuration
         string Text { get; }
     }
 
-    /// <summary>One bound setting; setting Value writes the file.</summary>
+    /// <summary>One bound setting.</summary>
     public sealed class ConfigEntry<T> : IConfigSetting
     {
-        private readonly ConfigFile _file;
         private readonly string _section;
         private readonly string _key;
         private readonly T _default;
         private readonly string _description;
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
+        internal ConfigEntry(string section, string key, T defaultValue, string description)
         {
-            _file = file;
             _section = section;
             _key = key;
             _default = _value = defaultValue;
             _description = description;
         }
 
-        public T Value
-        {
-            get => _value;
-            set
-            {
-                if (EqualityComparer<T>.Default.Equals(_value, value)) return;
-                _value = value;
-                _file.Save();
-            }
-        }
+        public T Value => _value;
 
         string IConfigSetting.Section => _section;
         string IConfigSetting.Key => _key;
@@ -276,29 +260,17 @@ namespace BepInEx.Logging
     {
         private static readonly object Gate = new();
 
-        /// <summary>Debug lines are hidden, as in BepInEx's default console settings.</summary>
-        internal static bool ShowDebug;
-
         private readonly string _source;
 
         public ManualLogSource(string sourceName) => _source = sourceName;
 
-        public void LogFatal(object data) => Write("Fatal", data);
         public void LogError(object data) => Write("Error", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogMessage(object data) => Write("Message", data);
         public void LogInfo(object data) => Write("Info", data);
 
-        public void LogDebug(object data)
-        {
-            if (ShowDebug) Write("Debug", data);
-        }
-
-        /// <summary>An interpolated debug line is not even formatted while Debug lines are hidden.</summary>
-        public void LogDebug(BepInEx.Core.Logging.Interpolation.BepInExDebugLogInterpolatedStringHandler data)
-        {
-            if (ShowDebug) Write("Debug", data.ToString());
-        }
+        /// <summary>Debug lines are hidden, as in BepInEx's default console settings.</summary>
+        public void LogDebug(object data) { }
 
         private void Write(string level, object data)
         {
@@ -314,25 +286,9 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Core.Logging.Interpolation
 {
-    /// <summary>Builds an interpolated LogDebug text only when Debug lines are shown.</summary>
-    [InterpolatedStringHandler]
+    /// <summary>BepInEx's interpolated LogDebug text. Kept for the namespace the mod imports.</summary>
     public ref struct BepInExDebugLogInterpolatedStringHandler
     {
-        private DefaultInterpolatedStringHandler _text;
-        private readonly bool _enabled;
-
-        public BepInExDebugLogInterpolatedStringHandler(int literalLength, int formattedCount, out bool isEnabled)
-        {
-            _enabled = isEnabled = ManualLogSource.ShowDebug;
-            _text = isEnabled ? new DefaultInterpolatedStringHandler(literalLength, formattedCount) : default;
-        }
-
-        public void AppendLiteral(string value) => _text.AppendLiteral(value);
-
-        public void AppendFormatted<T>(T value, int alignment = 0, string format = null) =>
-            _text.AppendFormatted(value, alignment, format);
-
-        public override string ToString() => _enabled ? _text.ToStringAndClear() : "";
     }
 }
 
@@ -385,10 +341,9 @@ namespace BepInEx.Unity.IL2CPP
         /// <summary>Sets <see cref="Paths"/> from &lt;gameRoot&gt;/BepInEx and makes the plugins folder.</summary>
         internal void Initialize(string gameRoot)
         {
-            Paths.GameRootPath = Path.GetFullPath(gameRoot);
-            Paths.BepInExRootPath = Path.Combine(Paths.GameRootPath, "BepInEx");
-            Paths.PluginPath = Path.Combine(Paths.BepInExRootPath, "plugins");
-            Paths.ConfigPath = Path.Combine(Paths.BepInExRootPath, "config");
+            string bepInEx = Path.Combine(Path.GetFullPath(gameRoot), "BepInEx");
+            Paths.PluginPath = Path.Combine(bepInEx, "plugins");
+            Paths.ConfigPath = Path.Combine(bepInEx, "config");
             Directory.CreateDirectory(Paths.PluginPath);
         }
 
@@ -398,7 +353,7 @@ namespace BepInEx.Unity.IL2CPP
         /// </summary>
         internal void LoadPlugins()
         {
-            var vcf = Describe(typeof(VampireCommandFramework.VcfPlugin), typeof(VampireCommandFramework.VcfPlugin).Assembly.Location);
+            var vcf = Describe(typeof(VampireCommandFramework.VcfPlugin));
             var found = new List<PluginInfo> { vcf };
             foreach (string path in Directory.EnumerateFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
             {
@@ -406,7 +361,7 @@ namespace BepInEx.Unity.IL2CPP
                 if (assembly == null) continue;
                 foreach (var type in PluginTypes(assembly))
                 {
-                    var info = Describe(type, path);
+                    var info = Describe(type);
                     var same = found.FirstOrDefault(f => f.Metadata.GUID == info.Metadata.GUID);
                     if (same?.Type == type) continue; // another copy of an assembly already read
                     if (same != null)
@@ -516,11 +471,10 @@ namespace BepInEx.Unity.IL2CPP
                 && t.GetCustomAttribute<BepInPlugin>() != null);
         }
 
-        private static PluginInfo Describe(Type type, string location) => new()
+        private static PluginInfo Describe(Type type) => new()
         {
             Metadata = type.GetCustomAttribute<BepInPlugin>(),
             Dependencies = type.GetCustomAttributes<BepInDependency>().ToArray(),
-            Location = location,
             Type = type,
         };
     }

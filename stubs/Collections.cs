@@ -9,10 +9,7 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Invalid = 0,
-        None = 1,
         Temp = 2,
-        TempJob = 3,
         Persistent = 4,
     }
 
@@ -20,53 +17,37 @@ namespace Unity.Collections
     {
         private T[] _items;
 
-        public NativeArray(T[] items, Allocator allocator) => _items = items;
-        public NativeArray(int length, Allocator allocator) => _items = new T[length];
+        public NativeArray(T[] items) => _items = items;
 
-        public bool IsCreated => _items != null;
         public int Length => _items?.Length ?? 0;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] => _items[index];
 
-        public T[] ToArray() => (T[])_items.Clone();
         public void Dispose() => _items = null;
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(_items ?? Array.Empty<T>())).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public struct NativeList<T> : IDisposable
+    public struct NativeList<T>
     {
         private List<T> _items;
 
-        public NativeList(Allocator allocator) => _items = new List<T>();
+        public NativeList() => _items = new List<T>();
 
-        public bool IsCreated => _items != null;
         public int Length => _items?.Count ?? 0;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] => _items[index];
 
         public void Add(T value) => _items.Add(value);
-        public void Clear() => _items.Clear();
-        public void Dispose() => _items = null;
     }
 
     /// <summary>A hash map; copies of the struct share one table.</summary>
-    public struct NativeParallelHashMap<TKey, TValue> : IDisposable
+    public struct NativeParallelHashMap<TKey, TValue>
     {
         private Dictionary<TKey, TValue> _table;
 
-        public NativeParallelHashMap(int capacity, Allocator allocator) => _table = new Dictionary<TKey, TValue>(capacity);
-
-        public bool IsCreated => _table != null;
+        public NativeParallelHashMap(int capacity) => _table = new Dictionary<TKey, TValue>(capacity);
 
         public TValue this[TKey key]
         {
@@ -78,12 +59,9 @@ namespace Unity.Collections
         public bool ContainsKey(TKey key) => _table.ContainsKey(key);
         public bool TryGetValue(TKey key, out TValue value) => _table.TryGetValue(key, out value);
         public bool TryAdd(TKey key, TValue value) => _table.TryAdd(key, value);
-        public bool Remove(TKey key) => _table.Remove(key);
         public void Clear() => _table.Clear();
 
-        public NativeArray<TKey> GetKeyArray(Allocator allocator) => new(_table.Keys.ToArray(), allocator);
-
-        public void Dispose() { }
+        public NativeArray<TKey> GetKeyArray(Allocator allocator) => new(_table.Keys.ToArray());
     }
 
     /// <summary>A UTF-8 string stored inline, up to 125 bytes.</summary>

@@ -28,13 +28,10 @@ namespace Unity.Entities
 
     public struct ComponentType
     {
-        public enum AccessMode { ReadWrite, ReadOnly }
-
         public System.Type Type;
-        public AccessMode AccessModeType;
 
-        public static ComponentType ReadOnly<T>() => new() { Type = typeof(T), AccessModeType = AccessMode.ReadOnly };
-        public static ComponentType ReadWrite<T>() => new() { Type = typeof(T), AccessModeType = AccessMode.ReadWrite };
+        public static ComponentType ReadOnly<T>() => new() { Type = typeof(T) };
+        public static ComponentType ReadWrite<T>() => new() { Type = typeof(T) };
 
         public Il2CppSystem.Type GetManagedType() => Il2CppSystem.Type.From(Type);
         public override string ToString() => Type?.Name ?? "None";
@@ -77,7 +74,6 @@ namespace Unity.Entities
 
         public void RemoveAt(int index) => _items.RemoveAt(index);
         public void Clear() => _items.Clear();
-        public NativeArray<T> ToNativeArray(Allocator allocator) => new(_items.ToArray(), allocator);
     }
 
     /// <summary>The entities of one world and their components.</summary>
@@ -173,7 +169,7 @@ namespace Unity.Entities
         }
 
         public NativeArray<ComponentType> GetComponentTypes(Entity entity, Allocator allocator) =>
-            new(Components(entity).Keys.Select(t => new ComponentType { Type = t }).ToArray(), allocator);
+            new(Components(entity).Keys.Select(t => new ComponentType { Type = t }).ToArray());
 
         public EntityQuery CreateEntityQuery(params ComponentType[] types) => new(_store, types);
     }
@@ -198,14 +194,12 @@ namespace Unity.Entities
                 .Where(e => !e.Value.Components.ContainsKey(typeof(Prefab)) && _types.All(t => e.Value.Components.ContainsKey(t.Type)))
                 .OrderBy(e => e.Key)
                 .Select(e => new Entity { Index = e.Key, Version = e.Value.Version })
-                .ToArray(), allocator);
-
-        public int CalculateEntityCount() => ToEntityArray(Allocator.Temp).Length;
+                .ToArray());
 
         public void Dispose() { }
     }
 
-    public class World : IDisposable
+    public class World
     {
         public static readonly List<World> s_AllWorlds = new();
 
@@ -215,12 +209,11 @@ namespace Unity.Entities
         public World(string name)
         {
             Name = name;
-            IsCreated = true;
             s_AllWorlds.Add(this);
         }
 
         public string Name { get; }
-        public bool IsCreated { get; private set; }
+        public bool IsCreated => true;
         public EntityManager EntityManager => new(_store);
 
         public T GetExistingSystemManaged<T>() where T : ComponentSystemBase => _systems.OfType<T>().FirstOrDefault();
@@ -239,28 +232,16 @@ namespace Unity.Entities
         {
             foreach (var system in _systems.ToList()) system.Update();
         }
-
-        public void Dispose()
-        {
-            IsCreated = false;
-            s_AllWorlds.Remove(this);
-        }
-
-        public override string ToString() => Name;
     }
 
     public abstract class ComponentSystemBase
     {
         public World World { get; internal set; }
         public EntityManager EntityManager => World.EntityManager;
-        public bool Enabled { get; set; } = true;
 
         internal void Create() => OnCreate();
 
-        public void Update()
-        {
-            if (Enabled) OnUpdate();
-        }
+        public void Update() => OnUpdate();
 
         protected virtual void OnCreate() { }
         protected abstract void OnUpdate();

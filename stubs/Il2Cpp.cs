@@ -5,7 +5,6 @@
  * points resolve classes, methods and objects from it and invoke them through reflection.
  */
 using System.Runtime.InteropServices;
-using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 
 namespace Il2CppInterop.Runtime.InteropTypes
@@ -19,8 +18,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public IntPtr Pointer => _pointer != IntPtr.Zero ? _pointer : (_pointer = IL2CPP.ToPointer(this));
 
         public T TryCast<T>() where T : class => this as T;
-
-        public T Cast<T>() where T : class => this as T ?? throw new InvalidCastException($"{GetType().Name} is not a {typeof(T).Name}");
     }
 }
 
@@ -50,7 +47,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public sealed class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
     {
-        public Il2CppStructArray(long size) : base(new T[size]) { }
         public Il2CppStructArray(T[] items) : base(items) { }
 
         public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new Il2CppStructArray<T>(items);
@@ -58,7 +54,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public sealed class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] items) : base(items) { }
 
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => items == null ? null : new Il2CppReferenceArray<T>(items);
@@ -66,7 +61,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
     public sealed class Il2CppStringArray : Il2CppArrayBase<string>
     {
-        public Il2CppStringArray(long size) : base(new string[size]) { }
         public Il2CppStringArray(string[] items) : base(items) { }
 
         public static implicit operator Il2CppStringArray(string[] items) => items == null ? null : new Il2CppStringArray(items);
@@ -96,8 +90,6 @@ namespace Il2CppInterop.Runtime
         internal static IntPtr ToPointer(object value) => value == null ? IntPtr.Zero : GCHandle.ToIntPtr(GCHandle.Alloc(value));
 
         internal static object FromPointer(IntPtr pointer) => pointer == IntPtr.Zero ? null : GCHandle.FromIntPtr(pointer).Target;
-
-        public static IntPtr Il2CppObjectBaseToPtr(Il2CppObjectBase obj) => obj?.Pointer ?? IntPtr.Zero;
 
         public static IntPtr il2cpp_object_get_class(IntPtr obj) => ToPointer(FromPointer(obj).GetType());
 
@@ -143,19 +135,17 @@ namespace Il2CppInterop.Runtime
 
 namespace Il2CppInterop.Runtime.Injection
 {
-    /// <summary>Registers managed classes with the IL2CPP runtime; on the stand-in every class already is one.</summary>
+    /// <summary>Registers managed classes with the IL2CPP runtime; on the stand-in every class already is one. Kept for the namespace the mod imports.</summary>
     public static class ClassInjector
     {
-        public static void RegisterTypeInIl2Cpp<T>() where T : class { }
     }
 }
 
 namespace Il2CppInterop.Runtime.Runtime
 {
-    /// <summary>Version information of the IL2CPP runtime the game was built with.</summary>
+    /// <summary>Version information of the IL2CPP runtime the game was built with. Kept for the namespace the mod imports.</summary>
     public static class UnityVersionHandler
     {
-        public static bool IsMetadataV29OrHigher => true;
     }
 }
 
@@ -185,12 +175,9 @@ namespace Il2CppSystem
         }
 
         public string Name => _type.Name;
-        public string FullName => _type.FullName;
 
         public Reflection.MethodInfo GetMethod(string name) =>
             _type.GetMethod(name) is { } method ? new Reflection.MethodInfo(method) : null;
-
-        public override string ToString() => _type.FullName;
     }
 }
 
@@ -201,8 +188,6 @@ namespace Il2CppSystem.Reflection
         private readonly System.Reflection.MethodInfo _method;
 
         internal MethodInfo(System.Reflection.MethodInfo method) => _method = method;
-
-        public string Name => _method.Name;
 
         public Il2CppSystem.Object Invoke(Il2CppSystem.Object obj, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Il2CppSystem.Object> parameters) =>
             _method.Invoke(obj, parameters?.Select(p => (object)p).ToArray()) as Il2CppSystem.Object;
@@ -226,8 +211,6 @@ namespace Il2CppSystem.Collections.Generic
 
         public bool ContainsKey(TKey key) => _entries.ContainsKey(key);
         public bool TryGetValue(TKey key, out TValue value) => _entries.TryGetValue(key, out value);
-        public void Add(TKey key, TValue value) => _entries.Add(key, value);
-        public bool Remove(TKey key) => _entries.Remove(key);
         public void Clear() => _entries.Clear();
 
         public Enumerator GetEnumerator() => new(_entries.ToList());

@@ -22,36 +22,22 @@ namespace VampireCommandFramework
     [AttributeUsage(AttributeTargets.Class)]
     public class CommandGroupAttribute : Attribute
     {
-        public CommandGroupAttribute(string name, string shortHand = null)
-        {
-            Name = name;
-            ShortHand = shortHand;
-        }
+        public CommandGroupAttribute(string name) => Name = name;
 
         public string Name { get; }
-        public string ShortHand { get; }
     }
 
     /// <summary>A chat command method; its first parameter is the <see cref="ChatCommandContext"/>.</summary>
     [AttributeUsage(AttributeTargets.Method)]
     public class CommandAttribute : Attribute
     {
-        public CommandAttribute(string name, string shortHand = null, string usage = null, string description = null,
-            string id = null, bool adminOnly = false)
+        public CommandAttribute(string name, string description = null, bool adminOnly = false)
         {
             Name = name;
-            ShortHand = shortHand;
-            Usage = usage;
-            Description = description;
-            Id = id;
             AdminOnly = adminOnly;
         }
 
         public string Name { get; }
-        public string ShortHand { get; }
-        public string Usage { get; }
-        public string Description { get; }
-        public string Id { get; }
         public bool AdminOnly { get; }
     }
 
@@ -297,28 +283,26 @@ namespace VampireCommandFramework
             public bool AdminOnly => _attribute.AdminOnly;
             public string Invocation => _group == null ? $".{_attribute.Name}" : $".{_group.Name} {_attribute.Name}";
 
-            /// <summary>".group name &lt;required&gt; [optional=default]", or the attribute's usage text.</summary>
-            public string Usage => Invocation + " " + (_attribute.Usage ?? string.Join(" ", Parameters.Select(p =>
+            /// <summary>".group name &lt;required&gt; [optional=default]".</summary>
+            public string Usage => Invocation + " " + string.Join(" ", Parameters.Select(p =>
                 !p.HasDefaultValue ? $"<{p.Name}>"
                 : p.DefaultValue == null || p.DefaultValue as string == "" ? $"[{p.Name}]"
-                : $"[{p.Name}={Convert.ToString(p.DefaultValue, CultureInfo.InvariantCulture)}]")));
+                : $"[{p.Name}={Convert.ToString(p.DefaultValue, CultureInfo.InvariantCulture)}]"));
 
-            public bool InGroup(string word) => _group != null && Is(word, _group.Name, _group.ShortHand);
+            public bool InGroup(string word) => _group != null && Is(word, _group.Name);
 
             /// <summary>The argument words when the line names this command, else null.</summary>
             public List<string> Match(List<string> words)
             {
-                if (_group == null) return Is(words[0], _attribute.Name, _attribute.ShortHand) ? words.Skip(1).ToList() : null;
-                return words.Count > 1 && InGroup(words[0]) && Is(words[1], _attribute.Name, _attribute.ShortHand)
+                if (_group == null) return Is(words[0], _attribute.Name) ? words.Skip(1).ToList() : null;
+                return words.Count > 1 && InGroup(words[0]) && Is(words[1], _attribute.Name)
                     ? words.Skip(2).ToList()
                     : null;
             }
 
             public bool Accepts(int count) => count <= Parameters.Length && count >= Parameters.Count(p => !p.HasDefaultValue);
 
-            private static bool Is(string word, string name, string shortHand) =>
-                string.Equals(word, name, StringComparison.OrdinalIgnoreCase)
-                || shortHand != null && string.Equals(word, shortHand, StringComparison.OrdinalIgnoreCase);
+            private static bool Is(string word, string name) => string.Equals(word, name, StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -327,7 +311,5 @@ namespace VampireCommandFramework
     internal sealed class VcfPlugin : BasePlugin
     {
         public override void Load() => Log.LogDebug("Chat commands ready");
-
-        public override bool Unload() => true;
     }
 }

@@ -8,7 +8,6 @@ using ProjectM.Network;
 using ProjectM.WeaponCoating;
 using Stunlock.Core;
 using Stunlock.Localization;
-using Unity.Collections;
 using Unity.Entities;
 
 namespace ProjectM
@@ -183,7 +182,7 @@ namespace ProjectM
             var slots = Em.AddBuffer<ReplaceAbilityOnSlotBuff>(e);
             foreach (var (slot, group) in abilities)
             {
-                slots.Add(new ReplaceAbilityOnSlotBuff { Slot = slot, NewGroupId = Guid(group), Target = ReplaceAbilityTarget.BuffOwner, CopyCooldown = true });
+                slots.Add(new ReplaceAbilityOnSlotBuff { Slot = slot, NewGroupId = Guid(group), Target = ReplaceAbilityTarget.BuffOwner });
             }
             return e;
         }

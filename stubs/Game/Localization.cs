@@ -13,8 +13,6 @@ namespace Stunlock.Localization
         public LocalizationKey(AssetGuid key) => Key = key;
 
         public AssetGuid Key { get; }
-
-        public override string ToString() => Key.ToString();
     }
 
     public static class Localization

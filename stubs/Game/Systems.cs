@@ -66,10 +66,10 @@ namespace ProjectM
 
         protected override void OnCreate()
         {
-            _PrefabGuidToEntityMap = new NativeParallelHashMap<PrefabGUID, Entity>(256, Allocator.Persistent);
+            _PrefabGuidToEntityMap = new NativeParallelHashMap<PrefabGUID, Entity>(256);
             _SpawnableNameToPrefabGuidDictionary = new Il2CppSystem.Collections.Generic.Dictionary<string, PrefabGUID>();
-            _PrefabDataLookup = new NativeParallelHashMap<PrefabGUID, ConvertedAssetData>(256, Allocator.Persistent);
-            _ConversionStateLookup = new NativeParallelHashMap<PrefabGUID, AssetConversionState>(256, Allocator.Persistent);
+            _PrefabDataLookup = new NativeParallelHashMap<PrefabGUID, ConvertedAssetData>(256);
+            _ConversionStateLookup = new NativeParallelHashMap<PrefabGUID, AssetConversionState>(256);
             _PrefabLookupMap = new PrefabLookupMap
             {
                 GuidToEntityMap = _PrefabGuidToEntityMap,
@@ -100,9 +100,9 @@ namespace ProjectM
     /// <summary>The game's item and recipe tables and the managed (display) data per prefab.</summary>
     public class GameDataSystem : SystemBase
     {
-        public NativeParallelHashMap<PrefabGUID, ItemData> ItemHashLookupMap = new(256, Allocator.Persistent);
-        public NativeParallelHashMap<PrefabGUID, RecipeData> RecipeHashLookupMap = new(64, Allocator.Persistent);
-        public NativeParallelHashMap<PrefabGUID, float> _OriginalRecipeDurations = new(64, Allocator.Persistent);
+        public NativeParallelHashMap<PrefabGUID, ItemData> ItemHashLookupMap = new(256);
+        public NativeParallelHashMap<PrefabGUID, RecipeData> RecipeHashLookupMap = new(64);
+        public NativeParallelHashMap<PrefabGUID, float> _OriginalRecipeDurations = new(64);
         public ManagedDataRegistry ManagedDataRegistry = new();
 
         protected override void OnUpdate() { }
@@ -257,7 +257,7 @@ namespace ProjectM
         public NativeList<PrefabGUID> _ReceivedPrefabReferences;
         private readonly HashSet<Entity> _received = new();
 
-        protected override void OnCreate() => _ReceivedPrefabReferences = new NativeList<PrefabGUID>(Allocator.Persistent);
+        protected override void OnCreate() => _ReceivedPrefabReferences = new NativeList<PrefabGUID>();
 
         /// <summary>Each live item entity of the server, once.</summary>
         protected override void OnUpdate()

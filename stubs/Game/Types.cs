@@ -131,8 +131,6 @@ namespace ProjectM
         None = 0,
         Sword = 1,
         Axes = 2,
-        Mace = 3,
-        Spear = 4,
     }
 
     public enum UnitStatType
@@ -157,29 +155,23 @@ namespace ProjectM
 
     public enum AttributeCapType
     {
-        Uncapped = 0,
         SoftCapped = 1,
-        HardCapped = 2,
     }
 
     public enum ReplaceAbilityTarget
     {
-        BuffTarget = 0,
         BuffOwner = 1,
     }
 
     public enum AssetConversionState
     {
         NotConverted = 0,
-        Requested = 1,
         Loading = 2,
-        Loaded = 3,
         Converted = 4,
     }
 
     public enum LifeTimeEndAction
     {
-        None = 0,
         Destroy = 1,
     }
 
@@ -187,7 +179,6 @@ namespace ProjectM
     {
         public int Id;
         public static ModificationId NewId(int id) => new() { Id = id };
-        public override string ToString() => Id.ToString();
     }
 
     public struct EquippableData
@@ -295,8 +286,6 @@ namespace ProjectM
         public int Slot;
         public PrefabGUID NewGroupId;
         public ReplaceAbilityTarget Target;
-        public bool CopyCooldown;
-        public int Priority;
     }
 
     public struct ApplyBuffOnGameplayEvent : IBufferElementData
@@ -325,7 +314,6 @@ namespace ProjectM
     public struct QueuedWorkstationCraftAction : IBufferElementData
     {
         public PrefabGUID RecipeGuid;
-        public Entity InstigatorCharacter;
     }
 
     public struct TechUnlockRecipeBuffer : IBufferElementData

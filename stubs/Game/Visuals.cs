@@ -120,11 +120,11 @@ namespace StandIn
             return root is null ? null : Built[key] = root.GetComponent<HybridEquipmentComponent>();
         }
 
-        /// <summary>A game icon: a sprite named name on a 64x64 texture of the same name, one per name.</summary>
+        /// <summary>A game icon: a sprite named name, one per name.</summary>
         public static Sprite Icon(string name)
         {
             if (!Icons.TryGetValue(name, out var sprite))
-                Icons[name] = sprite = new Sprite { name = name, texture = new Texture2D(64, 64) { name = name } };
+                Icons[name] = sprite = new Sprite { name = name };
             return sprite;
         }
 
@@ -230,9 +230,9 @@ namespace StandIn
         private static Material GameMaterial(string model, bool armor)
         {
             var material = new Material(CharacterShader) { name = model + "_MAT" };
-            material.SetTexture("_BaseColorMap", new Texture2D(512, 512) { name = model + "_Albedo" });
-            material.SetTexture("_NormalMap", new Texture2D(512, 512) { name = model + "_Normal" });
-            material.SetTexture("_MaskMap", new Texture2D(512, 512) { name = model + "_Mask" });
+            material.SetTexture("_BaseColorMap", new Texture2D { name = model + "_Albedo" });
+            material.SetTexture("_NormalMap", new Texture2D { name = model + "_Normal" });
+            material.SetTexture("_MaskMap", new Texture2D { name = model + "_Mask" });
             material.SetColor("_BaseColor", new Color(0.92f, 0.9f, 0.88f, 1f));
             material.SetColor("_EmissiveColor", Color.black);
             material.SetFloat("_NormalScale", 1f);
@@ -242,7 +242,7 @@ namespace StandIn
             material.EnableKeyword("_MASKMAP");
             if (armor)
             {
-                material.SetTexture("_CustomizationMask", new Texture2D(256, 256) { name = model + "_Customization" });
+                material.SetTexture("_CustomizationMask", new Texture2D { name = model + "_Customization" });
                 material.SetColor("_SkinColor", new Color(0.8f, 0.62f, 0.5f, 1f));
                 material.EnableKeyword("_CUSTOMIZATION");
             }
@@ -343,7 +343,6 @@ namespace StandIn
                         MeshRenderer renderer => $"MeshRenderer {State(renderer.enabled)}, {MeshText(component.GetComponent<MeshFilter>()?.sharedMesh)}, {Materials(renderer)}",
                         HybridEquipmentAttachment attachment => $"HybridEquipmentAttachment {attachment.TargetBone}, offset {attachment.LocalTranslationOffset}, " +
                             $"rotation {attachment.LocalRotationOffset}",
-                        Behaviour behaviour => behaviour.GetType().Name + (behaviour.enabled ? "" : " (disabled)"),
                         _ => component.GetType().Name,
                     };
                     if (line != null) text.Append(indent).Append("  - ").Append(line).Append('\n');

@@ -1,6 +1,6 @@
 /*
  * Stand-in for Unity's object model: UnityEngine.Object (Instantiate, Destroy, DontDestroyOnLoad),
- * GameObject, Component, Transform, Behaviour, MonoBehaviour and Application. A GameObject holds
+ * GameObject, Component, Transform, MonoBehaviour and Application. A GameObject holds
  * its components (its Transform first); Transforms form the hierarchy. Instantiate deep-clones a
  * hierarchy and its components, pointing references to objects inside the original at their
  * clones while shared assets (meshes, materials, textures) stay shared. The host drives frames
@@ -13,7 +13,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
         HideAndDontSave = 61,
     }
 
@@ -153,16 +152,12 @@ namespace UnityEngine
 
         /// <summary>An error line as Unity's log shows it through BepInEx.</summary>
         internal static void LogError(string message) => Console.WriteLine($"[Error  : Unity Log] {message}");
-
-        public override string ToString() => $"{name} ({GetType().FullName})";
     }
 
     public sealed class GameObject : Object
     {
         internal readonly List<Component> Components = new();
         private bool _activeSelf = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -282,27 +277,21 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
     }
 
-    /// <summary>A component that can be switched on and off.</summary>
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
-
     /// <summary>A script component; the host calls each live one's Update every frame.</summary>
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal static readonly List<MonoBehaviour> Live = new();
         private static readonly Dictionary<System.Type, MethodInfo> UpdateMethods = new();
 
         /// <summary>
-        /// One frame of script updates: Update() of every live behaviour that is enabled and whose
-        /// game object is active in the hierarchy. An exception is logged and the frame goes on.
+        /// One frame of script updates: Update() of every live behaviour whose game object is
+        /// active in the hierarchy. An exception is logged and the frame goes on.
         /// </summary>
         internal static void RunUpdates()
         {
             foreach (var behaviour in Live.ToList())
             {
-                if (behaviour.Destroyed || !behaviour.enabled || !behaviour.gameObject.activeInHierarchy) continue;
+                if (behaviour.Destroyed || !behaviour.gameObject.activeInHierarchy) continue;
                 var update = FindUpdate(behaviour.GetType());
                 try
                 {

@@ -49,7 +49,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => a * d;
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -75,7 +74,6 @@ public struct Vector4 : IEquatable<Vector4>
     public static Vector4 zero => default;
 
     public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
-    public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0f);
 
     public static bool operator ==(Vector4 a, Vector4 b)
     {
@@ -205,23 +203,8 @@ public struct Matrix4x4
 
     public readonly Vector4 GetColumn(int index) => new(_m[0, index], _m[1, index], _m[2, index], _m[3, index]);
 
-    public void SetColumn(int index, Vector4 column)
-    {
-        _m[0, index] = column.x;
-        _m[1, index] = column.y;
-        _m[2, index] = column.z;
-        _m[3, index] = column.w;
-    }
-
     /// <summary>The point transformed by the upper 3x4 part (no projection).</summary>
     public readonly Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyVector(p) + new Vector3(_m.M14, _m.M24, _m.M34);
-
-    /// <summary>The point transformed with the projective divide.</summary>
-    public readonly Vector3 MultiplyPoint(Vector3 p)
-    {
-        float w = _m.M41 * p.x + _m.M42 * p.y + _m.M43 * p.z + _m.M44;
-        return MultiplyPoint3x4(p) / w;
-    }
 
     /// <summary>The direction transformed by the upper 3x3 part.</summary>
     public readonly Vector3 MultiplyVector(Vector3 v) => new(
@@ -230,14 +213,6 @@ public struct Matrix4x4
         _m.M31 * v.x + _m.M32 * v.y + _m.M33 * v.z);
 
     public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new(a._m * b._m);
-
-    public override readonly string ToString()
-    {
-        var text = new System.Text.StringBuilder();
-        for (int r = 0; r < 4; r++)
-            text.AppendFormat(CultureInfo.InvariantCulture, "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n", _m[r, 0], _m[r, 1], _m[r, 2], _m[r, 3]);
-        return text.ToString();
-    }
 }
 
 public struct Color : IEquatable<Color>
@@ -277,12 +252,6 @@ public struct Bounds
     {
         this.center = center;
         extents = size * 0.5f;
-    }
-
-    public Vector3 size
-    {
-        get => extents * 2f;
-        set => extents = value * 0.5f;
     }
 }
 

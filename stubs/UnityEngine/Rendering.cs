@@ -15,9 +15,7 @@ namespace UnityEngine.Rendering
         Color = 0,
         Vector = 1,
         Float = 2,
-        Range = 3,
         Texture = 4,
-        Int = 5,
     }
 }
 
@@ -247,15 +245,7 @@ namespace UnityEngine
 
         public Shader shader { get; set; }
 
-        public Il2CppStringArray shaderKeywords
-        {
-            get => _keywords.ToArray();
-            set
-            {
-                _keywords.Clear();
-                _keywords.AddRange(((string[])value ?? Array.Empty<string>()).Distinct());
-            }
-        }
+        public Il2CppStringArray shaderKeywords => _keywords.ToArray();
 
         public bool HasProperty(string name) => shader is not null && shader.FindPropertyIndex(name) >= 0;
 
@@ -278,29 +268,18 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width { get; internal set; }
-        public int height { get; internal set; }
     }
 
     public sealed class Texture2D : Texture
     {
         private static Texture2D _black;
 
-        public Texture2D() { }
-
-        public Texture2D(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-        }
-
         /// <summary>Unity's built-in 4x4 black texture.</summary>
-        public static Texture2D blackTexture => _black ??= new Texture2D(4, 4) { name = "UnityBlack" };
+        public static Texture2D blackTexture => _black ??= new Texture2D { name = "UnityBlack" };
     }
 
     /// <summary>A 2D image (such as an item icon) cut from a texture.</summary>
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; internal set; }
     }
 }
