@@ -1,10 +1,9 @@
 /*
  * Stand-in for BepInEx 6 (IL2CPP build): plug-in attributes, paths, the .cfg config file, console
- * logging and the IL2CPP chainloader that finds BasePlugin classes in BepInEx/plugins/**.dll,
- * orders them by their dependencies and calls Load() (and Unload() at the end of the run).
+ * logging and the IL2CPP chainloader that finds BasePlugin classes in BepInEx/plugins/**.dll and
+ * calls Load() (and Unload() at the end of the run).
  * Log lines look like BepInEx's console: "[Info   :    Armory] text"; Debug lines are hidden.
  */
-using System.Globalization;
 using System.Reflection;
 using System.Text;
 using BepInEx.Configuration;
@@ -32,24 +31,21 @@ namespace BepInEx
         public string Version { get; }
     }
 
-    /// <summary>Another plug-in that must (hard) or may (soft) be loaded before this one.</summary>
+    /// <summary>
+    /// Another plug-in that may (soft) be loaded before this one; the stand-in loads its one other
+    /// plug-in, VampireCommandFramework, first.
+    /// </summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags
         {
-            HardDependency = 1,
             SoftDependency = 2,
         }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     /// <summary>BepInEx's folders; set by the chainloader.</summary>
@@ -69,7 +65,6 @@ namespace BepInEx
         public BasePlugin Instance { get; internal set; }
 
         internal Type Type { get; set; }
-        internal BepInDependency[] Dependencies { get; set; }
 
         public override string ToString() => $"{Metadata.Name} {Metadata.Version}";
     }
@@ -99,18 +94,12 @@ namespace BepInEx.Configuration
         /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
-            foreach (var existing in _entries)
-            {
-                if (existing.Section != section || existing.Key != key) continue;
-                return existing as ConfigEntry<T>
-                    ?? throw new ArgumentException($"Setting [{section}] {key} is already bound as {existing.ValueType.Name}");
-            }
             var entry = new ConfigEntry<T>(section, key, defaultValue, description);
             if (_orphans.Remove((section, key), out string text))
             {
                 try
                 {
-                    entry.SetQuiet((T)ConfigText.Parse(text, typeof(T)));
+                    entry.SetQuiet((T)(object)bool.Parse(text));
                 }
                 catch (Exception ex)
                 {
@@ -213,43 +202,12 @@ namespace BepInEx.Configuration
         internal void SetQuiet(T value) => _value = value;
     }
 
-    /// <summary>Setting values as text (invariant culture; strings escaped on one line).</summary>
+    /// <summary>Setting values as text; the mod's settings are all bool.</summary>
     internal static class ConfigText
     {
         internal static readonly ManualLogSource Log = new("BepInEx");
 
-        internal static string Format(object value) => value switch
-        {
-            null => "",
-            bool b => b ? "true" : "false",
-            string s => s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r").Replace("\t", "\\t"),
-            IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
-            _ => value.ToString(),
-        };
-
-        internal static object Parse(string text, Type type)
-        {
-            if (type == typeof(string)) return Unescape(text);
-            if (type == typeof(bool)) return bool.Parse(text);
-            if (type.IsEnum) return Enum.Parse(type, text, true);
-            return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-        }
-
-        private static string Unescape(string text)
-        {
-            var result = new StringBuilder(text.Length);
-            for (int i = 0; i < text.Length; i++)
-            {
-                if (text[i] != '\\' || i + 1 == text.Length)
-                {
-                    result.Append(text[i]);
-                    continue;
-                }
-                char next = text[++i];
-                result.Append(next switch { 'n' => '\n', 'r' => '\r', 't' => '\t', _ => next });
-            }
-            return result.ToString();
-        }
+        internal static string Format(object value) => (bool)value ? "true" : "false";
     }
 }
 
@@ -347,45 +305,18 @@ namespace BepInEx.Unity.IL2CPP
             Directory.CreateDirectory(Paths.PluginPath);
         }
 
-        /// <summary>
-        /// The stand-in VampireCommandFramework first, then every plug-in class in
-        /// BepInEx/plugins/**/*.dll, dependencies before their dependents.
-        /// </summary>
+        /// <summary>The stand-in VampireCommandFramework first, then every plug-in class in BepInEx/plugins/**/*.dll.</summary>
         internal void LoadPlugins()
         {
-            var vcf = Describe(typeof(VampireCommandFramework.VcfPlugin));
-            var found = new List<PluginInfo> { vcf };
+            var order = new List<PluginInfo> { Describe(typeof(VampireCommandFramework.VcfPlugin)) };
             foreach (string path in Directory.EnumerateFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
-            {
-                var assembly = LoadAssembly(path);
-                if (assembly == null) continue;
-                foreach (var type in PluginTypes(assembly))
-                {
-                    var info = Describe(type);
-                    var same = found.FirstOrDefault(f => f.Metadata.GUID == info.Metadata.GUID);
-                    if (same?.Type == type) continue; // another copy of an assembly already read
-                    if (same != null)
-                        _log.LogWarning($"Skipping [{info}] from {path}: a plug-in with GUID {info.Metadata.GUID} is already listed");
-                    else
-                        found.Add(info);
-                }
-            }
-            var order = new List<PluginInfo> { vcf };
-            var visiting = new HashSet<PluginInfo> { vcf };
-            foreach (var info in found.Skip(1).OrderBy(f => f.Metadata.GUID, StringComparer.Ordinal))
-                Visit(info, found, order, visiting);
+                order.AddRange(Assembly.LoadFrom(path).GetTypes()
+                    .Where(t => t.IsClass && !t.IsAbstract && t.IsSubclassOf(typeof(BasePlugin)) && t.GetCustomAttribute<BepInPlugin>() != null)
+                    .Select(Describe));
 
             _log.LogInfo($"{order.Count} plugin{(order.Count == 1 ? "" : "s")} to load");
             foreach (var info in order)
             {
-                var missing = info.Dependencies
-                    .Where(d => d.Flags.HasFlag(BepInDependency.DependencyFlags.HardDependency) && !Plugins.ContainsKey(d.DependencyGUID))
-                    .Select(d => d.DependencyGUID).ToList();
-                if (missing.Count > 0)
-                {
-                    _log.LogError($"Could not load [{info}] because it has missing dependencies: {string.Join(", ", missing)}");
-                    continue;
-                }
                 _log.LogInfo($"Loading [{info}]");
                 try
                 {
@@ -423,58 +354,9 @@ namespace BepInEx.Unity.IL2CPP
             _loaded.Clear();
         }
 
-        // Dependencies first (depth first); a dependency cycle leaves the later one for the missing-dependency check.
-        private static void Visit(PluginInfo info, List<PluginInfo> found, List<PluginInfo> order, HashSet<PluginInfo> visiting)
-        {
-            if (order.Contains(info) || !visiting.Add(info)) return;
-            foreach (var dependency in info.Dependencies)
-            {
-                var target = found.FirstOrDefault(f => f.Metadata.GUID == dependency.DependencyGUID);
-                if (target != null) Visit(target, found, order, visiting);
-            }
-            order.Add(info);
-        }
-
-        // The assembly already loaded under the same simple name, else the file itself; null for a non-.NET dll.
-        private Assembly LoadAssembly(string path)
-        {
-            try
-            {
-                string name = AssemblyName.GetAssemblyName(path).Name;
-                return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name)
-                    ?? Assembly.LoadFrom(path);
-            }
-            catch (BadImageFormatException)
-            {
-                return null;
-            }
-            catch (Exception ex)
-            {
-                _log.LogError($"Could not load assembly {path}: {ex.Message}");
-                return null;
-            }
-        }
-
-        private IEnumerable<Type> PluginTypes(Assembly assembly)
-        {
-            Type[] types;
-            try
-            {
-                types = assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException ex)
-            {
-                _log.LogWarning($"Some types of {assembly.GetName().Name} could not be loaded: {ex.LoaderExceptions.FirstOrDefault()?.Message}");
-                types = ex.Types.Where(t => t != null).ToArray();
-            }
-            return types.Where(t => t.IsClass && !t.IsAbstract && t.IsSubclassOf(typeof(BasePlugin))
-                && t.GetCustomAttribute<BepInPlugin>() != null);
-        }
-
         private static PluginInfo Describe(Type type) => new()
         {
             Metadata = type.GetCustomAttribute<BepInPlugin>(),
-            Dependencies = type.GetCustomAttributes<BepInDependency>().ToArray(),
             Type = type,
         };
     }

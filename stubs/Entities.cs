@@ -227,10 +227,20 @@ namespace Unity.Entities
             return system;
         }
 
-        /// <summary>One frame: every system's update, in creation order.</summary>
+        /// <summary>One frame: every system's update, in creation order; an exception is logged and the next system goes on.</summary>
         public void Update()
         {
-            foreach (var system in _systems.ToList()) system.Update();
+            foreach (var system in _systems.ToList())
+            {
+                try
+                {
+                    system.Update();
+                }
+                catch (Exception e)
+                {
+                    UnityEngine.Object.LogError(e.ToString());
+                }
+            }
         }
     }
 

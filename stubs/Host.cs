@@ -32,7 +32,7 @@ internal static class Host
             return 2;
         }
         bool client = args.Contains("--client");
-        UnityEngine.Application.productName = client ? "VRising" : "VRisingServer";
+        UnityEngine.Application.productName = client ? "Game" : "GameServer";
 
         Worlds.Add(CreateWorld("Server", server: true));
         if (client) Worlds.Add(CreateWorld("Client_0", server: false));

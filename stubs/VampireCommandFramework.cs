@@ -2,14 +2,13 @@
  * Stand-in for VampireCommandFramework (VCF), the chat command framework of the game's mods:
  * [CommandGroup]/[Command] attributes, the command context, the registry that collects a plug-in
  * assembly's commands, and the dispatcher that runs a chat line such as ".armory give sword 2"
- * (arguments split on spaces, double quotes group words, converted to the method's parameter
- * types, omitted optional parameters take their defaults). It is loaded as the plug-in
+ * (arguments split on white space, converted to the method's parameter types, omitted optional
+ * parameters take their defaults). It is loaded as the plug-in
  * "gg.deca.VampireCommandFramework" before every other plug-in.
  */
 using System.Globalization;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.Text;
 using BepInEx;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
@@ -137,7 +136,7 @@ namespace VampireCommandFramework
         {
             string text = input?.Trim() ?? "";
             if (!text.StartsWith('.')) return;
-            var words = Split(text[1..]);
+            var words = text[1..].Split((char[])null, StringSplitOptions.RemoveEmptyEntries).ToList();
             if (words.Count == 0) return;
 
             var named = Commands.Select(c => (Command: c, Args: c.Match(words))).Where(m => m.Args != null).ToList();
@@ -195,35 +194,6 @@ namespace VampireCommandFramework
             }
         }
 
-        // Words split on white space; double quotes group words (and allow an empty argument).
-        private static List<string> Split(string text)
-        {
-            var words = new List<string>();
-            var word = new StringBuilder();
-            bool quoted = false, started = false;
-            foreach (char c in text)
-            {
-                if (c == '"')
-                {
-                    quoted = !quoted;
-                    started = true;
-                }
-                else if (char.IsWhiteSpace(c) && !quoted)
-                {
-                    if (started) words.Add(word.ToString());
-                    word.Clear();
-                    started = false;
-                }
-                else
-                {
-                    word.Append(c);
-                    started = true;
-                }
-            }
-            if (started) words.Add(word.ToString());
-            return words;
-        }
-
         private static bool TryConvert(string text, Type type, out object value)
         {
             value = null;
@@ -232,17 +202,6 @@ namespace VampireCommandFramework
                 value = text;
                 return true;
             }
-            if (type == typeof(bool))
-            {
-                switch (text.ToLowerInvariant())
-                {
-                    case "true" or "yes" or "on" or "1": value = true; return true;
-                    case "false" or "no" or "off" or "0": value = false; return true;
-                    default: return false;
-                }
-            }
-            if (type.IsEnum)
-                return Enum.TryParse(type, text, true, out value);
             if (!typeof(IConvertible).IsAssignableFrom(type)) return false;
             try
             {
@@ -255,11 +214,7 @@ namespace VampireCommandFramework
             }
         }
 
-        private static string TypeName(Type type) => type == typeof(int) ? "a whole number"
-            : type == typeof(float) || type == typeof(double) ? "a number"
-            : type == typeof(bool) ? "true or false"
-            : type.IsEnum ? string.Join("|", Enum.GetNames(type))
-            : type.Name;
+        private static string TypeName(Type type) => type == typeof(int) ? "a whole number" : type.Name;
 
         /// <summary>One registered command method.</summary>
         private sealed class Command

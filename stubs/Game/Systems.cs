@@ -33,7 +33,6 @@ namespace ProjectM
                 guid = found;
                 return true;
             }
-            if (logError) Console.WriteLine($"[Error  :  PrefabCollection] No prefab named '{name}'");
             return false;
         }
 

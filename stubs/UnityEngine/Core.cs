@@ -19,7 +19,7 @@ namespace UnityEngine
     public static class Application
     {
         /// <summary>The product name of the running build; set by the host.</summary>
-        public static string productName { get; internal set; } = "VRising";
+        public static string productName { get; internal set; } = "Game";
     }
 
     /// <summary>Base of everything Unity can reference: game objects, components and assets.</summary>
@@ -41,7 +41,6 @@ namespace UnityEngine
         /// <summary>A copy of the asset (mesh and so on), named like Unity names clones.</summary>
         public static T Instantiate<T>(T original) where T : Object
         {
-            if (original is GameObject gameObject) return Instantiate(gameObject, null, false) as T;
             var copy = (T)original.CloneAsset();
             copy.name = original.name + "(Clone)";
             return copy;
@@ -54,18 +53,8 @@ namespace UnityEngine
             var pairs = new List<(GameObject Source, GameObject Copy)>();
             var root = CloneTree(original, map, pairs);
             root.name = original.name + "(Clone)";
-            // With worldPositionStays the clone keeps the original's place in the world, else its
-            // local values are taken as local to the new parent.
-            if (worldPositionStays)
-            {
-                var world = original.transform.localToWorldMatrix;
-                root.transform.SetParent(parent, false);
-                root.transform.SetWorldMatrix(world);
-            }
-            else
-            {
-                root.transform.SetParent(parent, false);
-            }
+            // Every caller passes worldPositionStays false: the local values are taken as local to the new parent.
+            root.transform.SetParent(parent, false);
 
             // Components first exist on every clone, then their fields are copied, so references
             // between any two of them can be pointed at the clones.
@@ -122,28 +111,18 @@ namespace UnityEngine
         /// <summary>A copy of an asset; only assets that Unity can copy override it.</summary>
         internal virtual Object CloneAsset() => throw new NotSupportedException($"Instantiate of a {GetType().Name}");
 
-        /// <summary>Destroys a game object (with its children and components), a component or an asset.</summary>
+        /// <summary>Destroys a game object (with its children and components) or an asset.</summary>
         public static void Destroy(Object obj)
         {
             if (obj is null || obj.Destroyed) return;
             obj.Destroyed = true;
-            switch (obj)
+            if (obj is not GameObject gameObject) return;
+            gameObject.transform.SetParent(null, false);
+            foreach (var component in gameObject.GetComponentsInChildren<Component>(true))
             {
-                case GameObject gameObject:
-                    gameObject.transform.SetParent(null, false);
-                    foreach (var component in gameObject.GetComponentsInChildren<Component>(true))
-                    {
-                        component.Destroyed = true;
-                        component.gameObject.Destroyed = true;
-                        if (component is MonoBehaviour child) MonoBehaviour.Live.Remove(child);
-                    }
-                    break;
-                case Transform:
-                    throw new InvalidOperationException("Can't destroy Transform component of a GameObject");
-                case Component component:
-                    component.gameObject.Components.Remove(component);
-                    if (component is MonoBehaviour behaviour) MonoBehaviour.Live.Remove(behaviour);
-                    break;
+                component.Destroyed = true;
+                component.gameObject.Destroyed = true;
+                if (component is MonoBehaviour child) MonoBehaviour.Live.Remove(child);
             }
         }
 

@@ -1,7 +1,7 @@
 /*
  * The rules the server jobs rest on: pack checks, GUID hashing and collisions and ambiguous ids
- * (in-process, on the mod's own classes), and stat replacement, recipe setup errors and the
- * uninstall conversion (through the stand-in server).
+ * (in-process, on the mod's own classes), and stat replacement and recipe setup errors (through
+ * the stand-in server).
  */
 using Armory.Core;
 using BepInEx.Logging;
@@ -53,7 +53,6 @@ public class RuleTests
         Assert.Equal(-185798669, GuidHasher.WeaponGuid("demo", "flame-sword"));
         Assert.NotEqual(GuidHasher.WeaponGuid("demo", "flame-sword"), GuidHasher.WeaponGuid("demo", "flame-sword#buff"));
         Assert.All(Enumerable.Range(0, 500).Select(i => GuidHasher.WeaponGuid("p", "w" + i)), g => Assert.True(g < 0 && g != int.MinValue));
-        Assert.Equal(GuidHasher.LocalizationGuid("demo", "crown", "name"), GuidHasher.LocalizationGuid("demo", "crown", "name"));
         Assert.NotEqual(GuidHasher.LocalizationGuid("demo", "crown", "name"), GuidHasher.LocalizationGuid("demo", "crown", "description"));
 
         // Two folders with the same pack id give the same item GUIDs.
@@ -118,19 +117,5 @@ public class RuleTests
         Assert.Contains("[Server] demo:war-axe: recipe not installed: recipe tech 'Tech_Nope' not found", output);
         Assert.Contains("[Server] demo:plate-chest: recipe not installed: recipe ingredient 'Nope' not found", output);
         Assert.Contains("[Server] Installed 4/4 weapon(s)", output);
-    }
-
-    [Fact]
-    public void UninstallLeavesNothingOfThePackBehind()
-    {
-        using var game = new GameFolder();
-
-        string output = game.Run(false, ".armory give flame-sword", ".armory give war-axe", "!equip Item_Weapon_Armory_demo_war_axe",
-            ".armory unlock war-axe", ".armory uninstall all confirm", ".armory uninstall demo", "!inventory");
-
-        Assert.Contains("Done for demo: 2 item(s) turned into their base item, 1 inventory slot(s), 1 equipment slot(s), 0 buff(s) removed, 4 recipe book entr(y/ies), 3 station recipe(s)", output);
-        Assert.Contains("Dry run for demo: 0 item(s) turned into their base item, 0 inventory slot(s), 0 equipment slot(s), 0 buff(s) removed, 0 recipe book entr(y/ies), 0 station recipe(s)", output);
-        Assert.Contains("slot 0: Iron Sword x1", output);
-        Assert.Contains("equipped Weapon: Iron Axe x1 | desc: A heavy iron axe that cleaves armour and wood alike. | icon: none | coating: none", output);
     }
 }

@@ -176,13 +176,14 @@ public class ServerJobTests
     {
         using var game = new GameFolder();
 
-        string output = game.Run(false, ".armory give flame-sword", "!equip Item_Weapon_Armory_demo_flame_sword",
-            ".armory uninstall demo", ".armory uninstall nope", ".armory uninstall demo confirm", "!inventory", ".armory give war-axe");
+        string output = game.Run(false, ".armory give flame-sword", ".armory give war-axe", "!equip Item_Weapon_Armory_demo_flame_sword",
+            ".armory unlock war-axe", ".armory uninstall demo", ".armory uninstall nope", ".armory uninstall all confirm", "!inventory", ".armory give war-axe");
 
-        // The equip buff clone and the coating buff, each counted once.
-        Assert.Contains("Dry run for demo: 1 item(s) turned into their base item, 0 inventory slot(s), 1 equipment slot(s), 2 buff(s) removed, 2 recipe book entr(y/ies), 3 station recipe(s)", output);
+        // The equip buff clone and the coating buff, each counted once; the book holds the unlocked war axe recipe too.
+        Assert.Contains("Dry run for demo: 2 item(s) turned into their base item, 1 inventory slot(s), 1 equipment slot(s), 2 buff(s) removed, 4 recipe book entr(y/ies), 3 station recipe(s)", output);
         Assert.Contains("[error] Unknown pack 'nope'. Use .armory list.", output);
-        Assert.Contains("Done for demo: 1 item(s) turned into their base item, 0 inventory slot(s), 1 equipment slot(s), 2 buff(s) removed", output);
+        Assert.Contains("Done for demo: 2 item(s) turned into their base item, 1 inventory slot(s), 1 equipment slot(s), 2 buff(s) removed, 4 recipe book entr(y/ies), 3 station recipe(s)", output);
+        Assert.Contains("slot 1: Iron Axe x1", output);
         Assert.Contains("equipped Weapon: Iron Sword x1 | desc: A reliable iron sword, balanced for quick strikes. | icon: none | coating: none | prefab: Item_Weapon_Sword_T02_Iron", output);
         Assert.Contains("buffs: none", output.Split("> !inventory")[1]);
         Assert.Contains("[error] demo was uninstalled, restart the server without it.", output);
@@ -299,7 +300,8 @@ public class ServerJobTests
 
         string output = game.Run(false, "!tick 2");
 
-        Assert.Contains("[Server] self-check: demo:flame-sword guid=-185798669: entity=True guidMap=True itemMap=(type -185798669", output);
+        int guid = Armory.Core.GuidHasher.WeaponGuid("demo", "flame-sword");
+        Assert.Contains($"[Server] self-check: demo:flame-sword guid={guid}: entity=True guidMap=True itemMap=(type {guid}", output);
     }
 
     /// <summary>The first table row of a dump file that contains the text.</summary>
