@@ -177,13 +177,14 @@ public class ServerJobTests
         using var game = new GameFolder();
 
         string output = game.Run(false, ".armory give flame-sword", ".armory give war-axe", "!equip Item_Weapon_Armory_demo_flame_sword",
-            ".armory unlock war-axe", ".armory uninstall demo", ".armory uninstall nope", ".armory uninstall all confirm", "!inventory", ".armory give war-axe");
+            ".armory unlock war-axe", ".armory uninstall demo", ".armory uninstall nope", ".armory uninstall all confirm", ".armory uninstall demo", "!inventory", ".armory give war-axe");
 
         // The equip buff clone and the coating buff, each counted once; the book holds the unlocked war axe recipe too.
         Assert.Contains("Dry run for demo: 2 item(s) turned into their base item, 1 inventory slot(s), 1 equipment slot(s), 2 buff(s) removed, 4 recipe book entr(y/ies), 3 station recipe(s)", output);
         Assert.Contains("[error] Unknown pack 'nope'. Use .armory list.", output);
         Assert.Contains("Done for demo: 2 item(s) turned into their base item, 1 inventory slot(s), 1 equipment slot(s), 2 buff(s) removed, 4 recipe book entr(y/ies), 3 station recipe(s)", output);
-        Assert.Contains("slot 1: Iron Axe x1", output);
+        Assert.Contains("Dry run for demo: 0 item(s) turned into their base item, 0 inventory slot(s), 0 equipment slot(s), 0 buff(s) removed, 0 recipe book entr(y/ies), 0 station recipe(s)", output);
+        Assert.Contains("slot 1: Iron Axe x1 | desc: A heavy iron axe that cleaves armour and wood alike. | icon: none | coating: none", output);
         Assert.Contains("equipped Weapon: Iron Sword x1 | desc: A reliable iron sword, balanced for quick strikes. | icon: none | coating: none | prefab: Item_Weapon_Sword_T02_Iron", output);
         Assert.Contains("buffs: none", output.Split("> !inventory")[1]);
         Assert.Contains("[error] demo was uninstalled, restart the server without it.", output);
