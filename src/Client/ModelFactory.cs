@@ -40,6 +40,8 @@ internal static class ModelFactory
         // entry and its own clone.
         if (Cache.TryGetValue((weapon.GuidHash, female), out var cached) && cached is not null) return cached;
 
+        // Clones under the holder before this build; any past them come from this build.
+        var before = _holder is null ? 0 : _holder.transform.childCount;
         try
         {
             var built = weapon.IsArmor ? ArmorBuilder.Build(weapon, basePrefab, female, Holder()) : Build(weapon, basePrefab);
@@ -51,7 +53,9 @@ internal static class ModelFactory
             // A bad model must never take the base weapon down with it: keep the base prefab attached.
             Plugin.Logger.LogError($"{weapon.Key}: building model failed, keeping base model: {exception}");
             // Returning null, rather than a half-built clone, tells the caller to keep the base
-            // prefab.
+            // prefab. The half-built clone is destroyed so a retry leaves none behind.
+            if (_holder is not null)
+                for (var i = _holder.transform.childCount - 1; i >= before; i--) UnityEngine.Object.Destroy(_holder.transform.GetChild(i).gameObject);
             return null;
         }
     }
@@ -170,10 +174,11 @@ internal static class ModelFactory
 
                 var geo = filter.transform;
                 var anchor = AttachmentRoot(geo, clone.transform);
-                // Only transforms strictly between the geometry and the anchor are reset; the
-                // anchor keeps its own transform. For clone/Attach/Pivot/Geo, where Attach carries
-                // the marker, Pivot is reset and Attach is left alone.
-                for (var parent = geo.parent; parent is not null && parent != anchor; parent = parent.parent)
+                // Transforms from the geometry up to the anchor are reset (the geometry's own is
+                // set below); the anchor keeps its own transform. For clone/Attach/Pivot/Geo, where
+                // Attach carries the marker, Pivot is reset and Attach is left alone. Where the
+                // geometry itself carries the marker, nothing above it is reset.
+                for (var parent = geo; parent is not null && parent != anchor; parent = parent.parent)
                 {
                     parent.localPosition = Vector3.zero;
                     parent.localRotation = Quaternion.identity;

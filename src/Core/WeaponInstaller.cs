@@ -334,6 +334,14 @@ namespace Armory.Core
             // Runs on every install, including reuse; the stats buffer is rebuilt from the base
             // each time, so reinstalling does not stack modifiers.
             ApplyValues(em, lookup, entity, baseEntity, weapon);
+
+            // The item hash map copy was stored before the values were applied, so it is
+            // refreshed from the entity and carries overrides such as SilverValue.
+            if (em.HasComponent<ItemData>(entity) && gds.ItemHashLookupMap.ContainsKey(guid))
+            {
+                gds.ItemHashLookupMap[guid] = em.GetComponentData<ItemData>(entity);
+            }
+
             // Managed item data is rewritten on every install, so name, icon and description
             // changes show up after a reinstall.
             RegisterItemData(gds, baseGuid, guid, weapon, decorateItemData);
@@ -411,9 +419,8 @@ namespace Armory.Core
             {
                 float silver = def.SilverValue.Value;
 
-                // Written to the entity's ItemData after the item hash map copy was stored, so
-                // that map holds the earlier SilverValue until ReRegister or another write
-                // replaces it.
+                // Written to the entity's ItemData; TryInstall then copies it into the item hash
+                // map.
                 if (em.HasComponent<ItemData>(entity))
                 {
                     ItemData itemData = em.GetComponentData<ItemData>(entity);

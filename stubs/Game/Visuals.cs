@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's visual equipment: the components on its equipment prefabs
- * (HybridEquipmentComponent, HybridEquipmentAttachment), the prefabs themselves (a sword and a
- * two-part axe with static meshes on a weapon attachment, a skinned leather chest piece on a named-joint
+ * (HybridEquipmentComponent, HybridEquipmentAttachment), the prefabs themselves (a sword whose
+ * static mesh is itself the weapon attachment, a two-part axe with static meshes under one, a skinned leather chest piece on a named-joint
  * skeleton for the male and the female body, a hood on a head attachment), item icons, and a text
  * description of a prefab hierarchy for the host's output. The prefabs are built once, in code,
  * from small box meshes and a material on the game's character shader.
@@ -106,10 +106,10 @@ namespace StandIn
             if (Built.TryGetValue(key, out var prefab)) return prefab;
             GameObject root = prefabName switch
             {
-                "EQP_Sword_Iron" => Weapon(prefabName, ("Sword_Iron", new Mesher()
+                "EQP_Sword_Iron" => Blade(prefabName, "Sword_Iron", new Mesher()
                     .Box(new(0f, 0.55f, 0f), new(0.06f, 0.8f, 0.012f))
                     .Box(new(0f, 0.14f, 0f), new(0.22f, 0.03f, 0.04f))
-                    .Box(new(0f, 0.05f, 0f), new(0.03f, 0.16f, 0.03f)))),
+                    .Box(new(0f, 0.05f, 0f), new(0.03f, 0.16f, 0.03f))),
                 "EQP_Axe_Iron" => Weapon(prefabName,
                     ("Axe_Iron_Head", new Mesher().Box(new(0.08f, 0.62f, 0f), new(0.16f, 0.14f, 0.02f))),
                     ("Axe_Iron_Handle", new Mesher().Box(new(0f, 0.35f, 0f), new(0.035f, 0.7f, 0.035f)))),
@@ -141,6 +141,18 @@ namespace StandIn
             pivot.transform.localRotation = Quaternion.Euler(new(0f, 90f, 10f));
             foreach (var (model, mesher) in parts)
                 StaticMesh(Child(pivot, model + "_GEO", Vector3.zero), mesher.Build(model), GameMaterial(model, false));
+            return root;
+        }
+
+        /// <summary>A one-piece weapon whose renderer's own object carries the attachment, under a tilted grip.</summary>
+        private static GameObject Blade(string prefabName, string model, Mesher mesher)
+        {
+            var root = Root(prefabName);
+            var grip = Child(root, "Grip", new(0f, 0.01f, 0.02f));
+            grip.transform.localRotation = Quaternion.Euler(new(0f, 90f, 10f));
+            var geo = Child(grip, model + "_GEO", Vector3.zero);
+            geo.AddComponent<HybridEquipmentAttachment>().TargetBone = HybridEquipmentAttachment.AttachBone.Weapon01;
+            StaticMesh(geo, mesher.Build(model), GameMaterial(model, false));
             return root;
         }
 

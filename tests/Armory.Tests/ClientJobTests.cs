@@ -48,6 +48,8 @@ public class ClientJobTests
         string sword = Answer(output, "!equip Item_Weapon_Armory_demo_flame_sword");
         Assert.Contains("model: Armory_Item_Weapon_Armory_demo_flame_sword\n", sword);
         Assert.Contains("FlameSword_GEO: pos (0.00, 0.10, 0.00) rot (0.0, 90.0, 0.0) scale (1.20, 1.20, 1.20)", sword);
+        // The base sword's mesh is itself the attachment, so the grip above it keeps its placement.
+        Assert.Contains("  Grip: pos (0.00, 0.01, 0.02) rot (0.0, 90.0, 10.0) scale (1.00, 1.00, 1.00)", sword);
         Assert.Contains("mesh 'FlameSword' (72 verts), material 'Armory_Item_Weapon_Armory_demo_flame_sword' (_BaseColorMap FlameSword_Albedo, " +
             "_NormalMap FlameSword_Normal, _MaskMap FlameSword_Mask, _EmissiveColorMap FlameSword_Emission)", sword);
         // The axe: each part on its own renderer with its own mesh and placement, the model's albedo.
