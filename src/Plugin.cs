@@ -20,7 +20,7 @@ using HarmonyLib;
 
 namespace Armory;
 
-[BepInPlugin("Armory", "Armory", "0.2.1")]
+[BepInPlugin("Armory", MyPluginInfo.PLUGIN_NAME, MyPluginInfo.PLUGIN_VERSION)]
 [BepInDependency("gg.deca.VampireCommandFramework", BepInDependency.DependencyFlags.SoftDependency)]
 public partial class Plugin : BasePlugin
 {
@@ -99,7 +99,7 @@ public partial class Plugin : BasePlugin
         }
         else Logger.LogWarning("VampireCommandFramework not found, chat commands disabled");
 
-        Logger.LogInfo($"Armory 0.2.1 loaded: {Registry.Count} weapon(s) " +
+        Logger.LogInfo($"Armory {MyPluginInfo.PLUGIN_VERSION} loaded: {Registry.Count} weapon(s) " +
             $"from {Registry.Packs.Count} pack(s), fingerprint {Registry.Fingerprint()}");
     }
 

@@ -302,9 +302,9 @@ namespace Armory.Core
 
                 // The GUID gets the same fixed conversion state on insert and on overwrite;
                 // SelfCheck reads it back through GetConversionState.
-                if (!conversionStates.TryAdd(guid, (AssetConversionState)4))
+                if (!conversionStates.TryAdd(guid, AssetConversionState.Converted))
                 {
-                    conversionStates[guid] = (AssetConversionState)4;
+                    conversionStates[guid] = AssetConversionState.Converted;
                 }
 
                 // Self-registration: ItemData and name map.
@@ -493,11 +493,10 @@ namespace Armory.Core
                         continue;
                     }
 
-                    // An empty or unparsable mode falls back to the fixed raw ModificationType
-                    // value 3 instead of dropping the stat.
+                    // An empty or unparsable mode falls back to Add instead of dropping the stat.
                     if (!Enum.TryParse(stat.Mode, true, out ModificationType mode))
                     {
-                        mode = (ModificationType)3;
+                        mode = ModificationType.Add;
                     }
 
                     // Multiply scales the whole stat, so a small factor shrinks it instead
