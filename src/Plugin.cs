@@ -125,8 +125,7 @@ public partial class Plugin : BasePlugin
             // The plugin's own folder is skipped because its packs subfolder has already been read
             // by LoadAll above.
             if (Path.GetFileName(dir).Equals("Armory", StringComparison.OrdinalIgnoreCase)) continue;
-            var candidates = EnumeratePackDirs(dir);
-            foreach (string pack in candidates)
+            foreach (string pack in EnumeratePackDirs(dir))
             {
                 var loaded = loader.LoadOne(pack, Path.Combine(pack, "pack.json"));
                 // First copy of an id wins: a pack in packs/ beats a legacy copy with the same id,

@@ -290,11 +290,9 @@ namespace Armory.Core
                     // base item's name.
                     assetData.AssetName = new Unity.Collections.FixedString128Bytes(weapon.PrefabName);
 
-                    NativeParallelHashMap<PrefabGUID, ConvertedAssetData> dataEntries = pcs._PrefabDataLookup;
-
-                    if (!dataEntries.TryAdd(guid, assetData))
+                    if (!dataLookup.TryAdd(guid, assetData))
                     {
-                        dataEntries[guid] = assetData;
+                        dataLookup[guid] = assetData;
                     }
                 }
 
@@ -566,8 +564,7 @@ namespace Armory.Core
                     em.AddComponent<Prefab>(target);
                     em.SetComponentData(target, guid);
 
-                    NativeParallelHashMap<PrefabGUID, Entity> map = lookup.GuidToEntityMap;
-                    map.TryAdd(guid, target);
+                    guidMap.TryAdd(guid, target);
 
                     // The clone's EquippableData is pointed at the new buff, so the base item's
                     // buff and its entries stay unchanged.
