@@ -90,14 +90,14 @@ internal static class ReferenceExport
         var meshes = new List<string>();
         var skins = new List<string>();
         var exported = new Dictionary<int, (int mesh, int skin)>(); // transform idx → gltf mesh/skin idx
-        var dbg = new List<string>();
+        var notes = new List<string>();
 
         // Passing true also includes renderers on inactive children.
         foreach (var smr in root.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
             var mesh = smr.sharedMesh;
             if (mesh == null) continue;
-            if (!mesh.isReadable) { dbg.Add($"{mesh.name}: not readable at runtime, skipped"); continue; }
+            if (!mesh.isReadable) { notes.Add($"{mesh.name}: not readable at runtime, skipped"); continue; }
 
             var verts = mesh.vertices;
             var normals = mesh.normals;
@@ -170,11 +170,11 @@ internal static class ReferenceExport
             skins.Add($"{{\"inverseBindMatrices\":{aIbm},\"joints\":[{string.Join(",", bones.Select(Idx))}],\"skeleton\":0}}");
             // Keyed by the renderer's own node index, so that node later gets its mesh and skin.
             exported[Idx(smr.transform)] = (meshes.Count - 1, skinIdx);
-            dbg.Add($"{mesh.name}: {verts.Length} verts, {tris.Length / 3} tris, {bones.Length} bones");
+            notes.Add($"{mesh.name}: {verts.Length} verts, {tris.Length / 3} tris, {bones.Length} bones");
         }
 
         // No files are written here; the notes say why, or "no skinned meshes" if none were found.
-        if (meshes.Count == 0) return string.Join("; ", dbg.DefaultIfEmpty("no skinned meshes"));
+        if (meshes.Count == 0) return string.Join("; ", notes.DefaultIfEmpty("no skinned meshes"));
 
         // Every transform's local TRS in glTF's convention: translation
         // x-flipped, rotation (x, -y, -z, w), scale unchanged.
@@ -202,7 +202,7 @@ internal static class ReferenceExport
             + $"\"accessors\":[{string.Join(",", buf.Accessors)}],\"bufferViews\":[{string.Join(",", buf.Views)}],"
             + $"\"buffers\":[{{\"uri\":\"{binName}\",\"byteLength\":{buf.Bin.Length}}}]}}";
         File.WriteAllText(Path.Combine(dir, name + ".gltf"), json);
-        return string.Join("; ", dbg) + " → export/" + name + ".gltf";
+        return string.Join("; ", notes) + " → export/" + name + ".gltf";
     }
 
     /// <summary>

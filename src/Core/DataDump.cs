@@ -304,13 +304,13 @@ public static class DataDump
                     {
                         stations.AddRange(s);
                     }
-                    if (unlocksFor.TryGetValue(rGuid._Value, out List<PrefabGUID> us))
+                    if (unlocksFor.TryGetValue(rGuid._Value, out List<PrefabGUID> techs))
                     {
-                        foreach (PrefabGUID u in us)
+                        foreach (PrefabGUID u in techs)
                         {
                             // A tech that has unlockers prints as "Tech ← A, B". A tech with none
                             // prints its name alone.
-                            unlocks.Add(unlockerNames.TryGetValue(u._Value, out List<string> vbs) ? Name(u) + " ← " + string.Join(", ", vbs) : Name(u));
+                            unlocks.Add(unlockerNames.TryGetValue(u._Value, out List<string> unlockers) ? Name(u) + " ← " + string.Join(", ", unlockers) : Name(u));
                         }
                     }
                 }

@@ -187,21 +187,21 @@ public static class RecipeInstaller
 
         // Everything from here runs for new and reused clones alike, so a reinstall applies
         // changed cost, time and unlock settings.
-        RecipeData data_ = em.GetComponentData<RecipeData>(entity);
+        RecipeData recipeData = em.GetComponentData<RecipeData>(entity);
         // Guid and Entity are pointed at the clone, because RecipeData copied by Instantiate still
         // names the base recipe.
-        data_.Guid = recipeGuid;
-        data_.Entity = entity;
+        recipeData.Guid = recipeGuid;
+        recipeData.Entity = entity;
         // Without craftTime the duration stays as copied: the base recipe's on a new clone, the
         // earlier value on a reused one.
         if (def.CraftTime is { } time)
         {
-            data_.CraftDuration = time;
+            recipeData.CraftDuration = time;
         }
 
         // Any unlock value other than "always" clears the flag, including "base" and "tech".
-        data_.AlwaysUnlocked = def.Unlock == "always";
-        em.SetComponentData(entity, data_);
+        recipeData.AlwaysUnlocked = def.Unlock == "always";
+        em.SetComponentData(entity, recipeData);
 
         DynamicBuffer<RecipeOutputBuffer> outputs = em.GetBuffer<RecipeOutputBuffer>(entity);
         // The amount comes from the output entry for the base weapon, so a base output of 2 swords
@@ -233,7 +233,7 @@ public static class RecipeInstaller
 
         // The game data lookups receive the final RecipeData here, and ReRegister repeats this
         // step later for the same clone.
-        RegisterLookup(gds, recipeGuid, data_);
+        RegisterLookup(gds, recipeGuid, recipeData);
         Installed installed = new()
         {
             Weapon = weapon,
@@ -358,7 +358,7 @@ public static class RecipeInstaller
 
         // Stored only on success, under the same key that Sync, UnlockFor and Ingredients use.
         ByWorld[(world.Name, weapon.GuidHash)] = installed;
-        Plugin.Debug($"[{world.Name}] {weapon.Key}: recipe {RecipeName(weapon)} ({recipeGuid._Value}) cloned from {Name(baseRecipe)}: {string.Join(", ", ingredients.Select(r => $"{r.Item2}× {Name(r.Item1)}"))}, {data_.CraftDuration:0}s, " +
+        Plugin.Debug($"[{world.Name}] {weapon.Key}: recipe {RecipeName(weapon)} ({recipeGuid._Value}) cloned from {Name(baseRecipe)}: {string.Join(", ", ingredients.Select(r => $"{r.Item2}× {Name(r.Item1)}"))}, {recipeData.CraftDuration:0}s, " +
                     $"stations [{string.Join(", ", stationNames)}], unlock {def.Unlock}" + (techs.Count > 0 ? $" via [{string.Join(", ", techs.Select(Name))}]" : ""));
         // Stations stay empty when no names were given and no station offers the base recipe.
         if (installed.Stations.Count == 0)
@@ -505,22 +505,22 @@ public static class RecipeInstaller
                     // true.
                     if (em.HasComponent<UnlockedRecipeElement>(books[i]))
                     {
-                        DynamicBuffer<UnlockedRecipeElement> unl = em.GetBuffer<UnlockedRecipeElement>(books[i]);
+                        DynamicBuffer<UnlockedRecipeElement> unlockedRecipes = em.GetBuffer<UnlockedRecipeElement>(books[i]);
                         bool flags = true, present = false;
-                        for (int j = 0; j < unl.Length; j++)
+                        for (int j = 0; j < unlockedRecipes.Length; j++)
                         {
-                            if (unl[j].UnlockedRecipe._Value == w.BaseRecipe._Value)
+                            if (unlockedRecipes[j].UnlockedRecipe._Value == w.BaseRecipe._Value)
                             {
-                                flags = unl[j].UserHasRequiredContentFlags;
+                                flags = unlockedRecipes[j].UserHasRequiredContentFlags;
                             }
-                            if (unl[j].UnlockedRecipe._Value == w.Recipe._Value)
+                            if (unlockedRecipes[j].UnlockedRecipe._Value == w.Recipe._Value)
                             {
                                 present = true;
                             }
                         }
                         if (!present)
                         {
-                            unl.Add(new UnlockedRecipeElement { UnlockedRecipe = w.Recipe, UserHasRequiredContentFlags = flags });
+                            unlockedRecipes.Add(new UnlockedRecipeElement { UnlockedRecipe = w.Recipe, UserHasRequiredContentFlags = flags });
                         }
                     }
                     // Counts each recipe added to a book, so one book that gains two recipes adds

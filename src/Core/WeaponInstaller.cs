@@ -856,7 +856,7 @@ namespace Armory.Core
                     var guid = em.GetComponentData<PrefabGUID>(e);
                     var durability = em.GetComponentData<Durability>(e);
                     int itemType = em.GetComponentData<ItemData>(e).ItemTypeGUID._Value;
-                    lines.Add($"{e.Index}:{(lookup.TryGetName(guid, out string en) ? en : "?")}({guid._Value}, type {itemType}, dur {durability.Value:0}/{durability.MaxDurability:0})");
+                    lines.Add($"{e.Index}:{(lookup.TryGetName(guid, out string prefabName) ? prefabName : "?")}({guid._Value}, type {itemType}, dur {durability.Value:0}/{durability.MaxDurability:0})");
                 }
 
                 entities.Dispose();
