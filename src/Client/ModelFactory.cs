@@ -93,7 +93,7 @@ internal static class ModelFactory
     {
         var definition = weapon.Definition.Model;
 
-        // The bundle's mesh list and the YAML's part list share an index: mesh i is drawn with part i's
+        // The bundle's mesh list and pack.json's part list share an index: mesh i is drawn with part i's
         // materials and sits at part i's offset. A single-mesh model keeps the old one-entry form.
         var meshes = definition.Meshes is { Count: > 0 } named ? named : new List<string> { definition.Mesh };
         var parts = definition.Parts ?? new List<ModelPart>();

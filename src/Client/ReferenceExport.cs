@@ -35,8 +35,8 @@ internal static class ReferenceExport
 
     public static void MaybeExport(HybridEquipmentComponent prefab)
     {
-        // The shown code never clears _patterns, so edits to export.txt are only read on the first
-        // call of a session.
+        // Nothing clears _patterns, so edits to export.txt are only read on the first call of a
+        // session.
         _patterns ??= LoadPatterns();
 
         var name = prefab.gameObject.name;
